@@ -46,7 +46,7 @@ namespace Recognizer
                 // Printable ASCII from space to tilde is copied as it is. Everything else is
                 // escaped, including a literal prefix character such as a backslash, so that
                 // parsing the result gives back the same string.
-                if (c >= ' ' && c <= '~')
+                if (c >= ' ' && c <= '~' && c != prefix[0])
                 {
                     builder.Append(c);
                 }

@@ -7,8 +7,6 @@ using System.Xml.Schema;
 using System.Xml;
 using System.Drawing;
 using Microsoft.Ink;
-using ShapeRecognizer;
-using Recognizer.InkCollector;
 
 namespace Recognizer.HoP
 {

@@ -117,7 +117,7 @@ namespace Recognizer.HoP
             }
         }
 
-        private void AssignToHistogram(Recognizer.HoP.Point point)
+        private void AssignToHistogram(Recognizer.Point point)
         {
             // Coordinates are truncated to integers before the containment tests.
             System.Drawing.Point p = new System.Drawing.Point((int)point.X, (int)point.Y);

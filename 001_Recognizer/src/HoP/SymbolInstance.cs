@@ -4,9 +4,7 @@ using System.Xml.Serialization;
 using System.Xml;
 using System.Xml.Schema;
 using System.ComponentModel.Design;
-using IO;
 using Recognizer;
-using Normalizer;
 
 using Microsoft.Ink;
 
