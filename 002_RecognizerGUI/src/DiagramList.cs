@@ -201,7 +201,7 @@ namespace RecognizerGUI
                     Diagram diagram = diagrams[listBoxDiagrams.SelectedIndex];
                     // Only the .inkml file named after the diagram is removed, and the list is
                     // then rebuilt from disk.
-                    FileInfo f = new FileInfo(folder + @"\" + diagram.Name + ".inkml");
+                    FileInfo f = new FileInfo(Path.Combine(folder, diagram.Name + ".inkml"));
 
                     try
                     {

@@ -571,6 +571,34 @@ namespace RecognizerGUI
             }
         }
 
+        private void DrawAnnotationPoints(Graphics graphics)
+        {
+            using (Brush brush = new SolidBrush(SelectedStrokeColor))
+            {
+                foreach (Point annotationPoint in annotationPoints)
+                {
+                    Point p = annotationPoint;
+                    inkOverlay.Renderer.InkSpaceToPixel(graphics, ref p);
+                    graphics.FillEllipse(brush, p.X - ANNOTATION_POINT_SIZE / 2, p.Y - ANNOTATION_POINT_SIZE / 2, ANNOTATION_POINT_SIZE, ANNOTATION_POINT_SIZE);
+                }
+            }
+        }
+
+        private void DrawAnnotationLines(Graphics graphics)
+        {
+            foreach (AnnotationLine line in annotationLines)
+            {
+                Point begin = line.Line.BeginPoint;
+                Point end = line.Line.EndPoint;
+                inkOverlay.Renderer.InkSpaceToPixel(graphics, ref begin);
+                inkOverlay.Renderer.InkSpaceToPixel(graphics, ref end);
+                using (Pen pen = new Pen(line.Color, ANNOTATION_LINE_WIDTH))
+                {
+                    graphics.DrawLine(pen, begin, end);
+                }
+            }
+        }
+
         private void DrawSelectedPixel(Graphics graphics)
         {
             // The marker is drawn only while the middle button is held. The Refresh in MouseUp

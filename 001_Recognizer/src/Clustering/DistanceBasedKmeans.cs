@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Recognizer.Distance;
 
 namespace Recognizer.Clustering
@@ -90,6 +91,52 @@ namespace Recognizer.Clustering
 
             return oldCenters;
 
+        }
+
+        /// <summary>
+        /// Starts from distinct elements chosen furthest first (the first element, then each time
+        /// the element furthest from the chosen ones) and repeats assigning and recounting until
+        /// the centers stay or 100 rounds pass. Clusters left empty are dropped.
+        /// </summary>
+        public IEnumerable<IEnumerable<T>> Cluster(IEnumerable<T> elements)
+        {
+            List<T> samples = new List<T>(elements);
+            List<T> centers = new List<T>();
+            List<int> chosen = new List<int>();
+            while (chosen.Count < Math.Min(ClustersCount, samples.Count))
+            {
+                int furthest = 0;
+                double furthestDist = -1;
+                for (int i = 0; i < samples.Count && chosen.Count > 0; i++)
+                {
+                    double dist = chosen.Min(c => clustersDistanceMethod.Distance(samples[i], samples[c]));
+                    if (!chosen.Contains(i) && dist > furthestDist)
+                    {
+                        furthestDist = dist;
+                        furthest = i;
+                    }
+                }
+                chosen.Add(furthest);
+                centers.Add(samples[furthest]);
+            }
+
+            List<List<T>> clusters = centers.Select(c => new List<T>()).ToList();
+            for (int round = 0; round < 100 && centers.Count > 0; round++)
+            {
+                AssignSamples(samples, centers.ToArray(), clusters);
+                for (int i = clusters.Count - 1; i >= 0; i--)
+                    if (clusters[i].Count == 0)
+                    {
+                        clusters.RemoveAt(i);
+                        centers.RemoveAt(i);
+                    }
+                T[] newCenters = centers.ToArray();
+                T[] oldCenters = RecountCenters(clusters, newCenters);
+                centers = newCenters.ToList();
+                if (oldCenters.SequenceEqual(newCenters))
+                    break;
+            }
+            return clusters;
         }
 
         public List<Link<T>> Links

@@ -19,8 +19,8 @@ namespace Recognizer.StrokesFilters
         /// </summary>
         public static Strokes Preprocess(Strokes strokes, bool resample)
         {
-            DistanceFilter duplicates = new DistanceFilter(1, EuclideanDistance.GetInstance());
-            Strokes preprocessed = SmoothQuadraticBezier(new Strokes(strokes.Select(s => CopyFields(s, duplicates.Filter(s.Points)))));
+            Strokes distinct = new StrokesPointsFilter(new DistanceFilter(1, EuclideanDistance.GetInstance())).Filter(strokes);
+            Strokes preprocessed = SmoothQuadraticBezier(distinct);
             return resample ? Resample(preprocessed) : preprocessed;
         }
 

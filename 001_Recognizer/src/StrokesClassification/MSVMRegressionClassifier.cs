@@ -1,0 +1,72 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Recognizer.HoP;
+using Recognizer.OfflineFeatures;
+
+namespace Recognizer.StrokesClassification
+{
+    /// <summary>
+    /// Symbol classifier: the linear support vector machine of SVMClassifier over symbol names,
+    /// answering every class with its confidence.
+    /// </summary>
+    public class MSVMRegressionClassifier : SVMClassifier
+    {
+        public class RegressionResult
+        {
+            public string symbolName;
+            public double confidence;
+        }
+
+        private OfflineFeatureExtractor featureExtractor = new OfflineFeatureExtractor();
+
+        public MSVMRegressionClassifier(DirectoryInfo folder, string name)
+            : base(folder, name)
+        {
+        }
+
+        /// <summary>
+        /// Classifies the DescriptorComposed2 values of the strokes (ExportSymbolFeaturesOffline).
+        /// </summary>
+        public List<RegressionResult> Classify(Strokes strokes)
+        {
+            return Results(new DescriptorComposed2(strokes).Values);
+        }
+
+        /// <summary>
+        /// Classifies the offline features of a flowchart symbol (ExportSymbolFeaturesOfflineFC_Norm)
+        /// and hands them out.
+        /// </summary>
+        public List<RegressionResult> ClassifyFC(Strokes strokes, out double[] featureVector)
+        {
+            featureVector = featureExtractor.ExtractOfflineFeatures(new Pattern(strokes)).Select(f => (double)f).ToArray();
+            return Results(featureVector);
+        }
+
+        /// <summary>
+        /// Classifies the offline features of an automaton symbol (ExportSymbolFeaturesOfflineFA_Norm).
+        /// </summary>
+        public List<RegressionResult> ClassifyFA(Strokes strokes, out double[] featureVector)
+        {
+            return ClassifyFC(strokes, out featureVector);
+        }
+
+        /// <summary>
+        /// Confidence of the class at classIndex (classes in sorted order) for offline features.
+        /// </summary>
+        public double ClassifyOfflineSimple(double[] featureVector, int classIndex)
+        {
+            return Confidences(featureVector)[classIndex];
+        }
+
+        /// <summary>
+        /// All classes, the most confident first.
+        /// </summary>
+        private List<RegressionResult> Results(double[] features)
+        {
+            double[] confidences = Confidences(features);
+            return classes.Select((c, i) => new RegressionResult() { symbolName = c, confidence = confidences[i] })
+                .OrderByDescending(r => r.confidence).ToList();
+        }
+    }
+}

@@ -1,0 +1,51 @@
+using System.Windows.Forms;
+using Recognizer;
+
+namespace RecognizerGUI
+{
+    /// <summary>
+    /// The diagrams of a folder beside an ink surface that shows the chosen one; strokes drawn or
+    /// erased there change that diagram.
+    /// </summary>
+    public class MainForm : Form
+    {
+        private DiagramList diagramList = new DiagramList();
+        private InkInput inkInput = new InkInput();
+        private Diagram shownDiagram;
+
+        public MainForm(string folder)
+        {
+            Text = "Recognizer";
+            ClientSize = new System.Drawing.Size(900, 600);
+            diagramList.Dock = DockStyle.Left;
+            inkInput.Dock = DockStyle.Fill;
+            Controls.Add(inkInput);
+            Controls.Add(diagramList);
+
+            diagramList.SelectedDiagramChanged += diagramList_SelectedDiagramChanged;
+            inkInput.StrokeAdded += inkInput_StrokeAdded;
+            inkInput.StrokeDeleted += inkInput_StrokeDeleted;
+
+            if (folder != null)
+                diagramList.LoadFolder(folder);
+        }
+
+        private void diagramList_SelectedDiagramChanged(Diagram diagram)
+        {
+            shownDiagram = diagram;
+            inkInput.ShowStrokes(diagram.Strokes, true);
+        }
+
+        private void inkInput_StrokeAdded(Stroke stroke)
+        {
+            if (shownDiagram != null)
+                shownDiagram.Strokes.AddStroke(stroke);
+        }
+
+        private void inkInput_StrokeDeleted(Stroke stroke)
+        {
+            if (shownDiagram != null)
+                shownDiagram.Strokes.RemoveStroke(stroke);
+        }
+    }
+}
