@@ -376,7 +376,7 @@ namespace Recognizer
             }
             //end compute median diagonal
             List<string> f = new List<string>() { "F2", "F3", "F4", "F5", "F7", "F9", "F12", "F14" };
-            FileInfo weights = new FileInfo(@"CLS\slacWeightsFC.txt");
+            FileInfo weights = new FileInfo(Path.Combine("CLS", "slacWeightsFC.txt"));
             FileInfo weights2 = null;
             // Clustering thresholds run from 0.4 to 1.4 times the first weight in the weights
             // file, read relative to the working directory.
@@ -584,7 +584,7 @@ namespace Recognizer
             }
             //end compute median diagonal
             List<string> f = new List<string>() { "F2", "F3", "F4", "F5", "F7", "F9", "F12", "F14" };
-            FileInfo weights = new FileInfo(@"CLS\slacWeightsFA.txt");
+            FileInfo weights = new FileInfo(Path.Combine("CLS", "slacWeightsFA.txt"));
             FileInfo weights2 = null;
             List<Strokes> symbolCandidates = FindSymbolCandidatesClustering(shapeStrokes, f, weights, 0.5, 1.2, weights2);
 
@@ -1998,7 +1998,7 @@ namespace Recognizer
             DateTime time = DateTime.Now;
 
             string filename = "diagram_problem.wcsp";
-            string prefix = dir + @"\";
+            string prefix = dir + Path.DirectorySeparatorChar;
             string wcspPath = prefix + filename;
             // A stale solution from an earlier run must be removed first; otherwise the polling
             // loop below would accept it at once.
@@ -2210,7 +2210,7 @@ namespace Recognizer
             DateTime time = DateTime.Now;
 
             string filename = "diagram_problem.wcsp";
-            string prefix = dir + @"\";
+            string prefix = dir + Path.DirectorySeparatorChar;
             string wcspPath = prefix + filename;
             FileInfo solution = new FileInfo(prefix + "sol");
             if (solution.Exists)

@@ -134,15 +134,11 @@ namespace Microsoft.Office.Interop.Visio
             page.Inflate(0.5f, 0.5f);
             using (Bitmap bitmap = new Bitmap((int)(page.Width * dpi), (int)(page.Height * dpi)))
             using (Graphics graphics = Graphics.FromImage(bitmap))
-            using (Pen pen = new Pen(Color.Black, 1 / dpi))
-            using (Font font = new Font(FontFamily.GenericSansSerif, 8 / dpi, GraphicsUnit.Pixel))
             {
                 graphics.Clear(Color.White);
                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
-                graphics.ScaleTransform(dpi, dpi);
-                graphics.TranslateTransform(-page.X, -page.Y);
                 foreach (Shape shape in shapes)
-                    shape.Draw(graphics, pen, font);
+                    shape.Draw(graphics, p => new PointF((p.X - page.X) * dpi, (p.Y - page.Y) * dpi));
                 bitmap.Save(fileName, ImageFormat.Png);
             }
         }
@@ -194,53 +190,56 @@ namespace Microsoft.Office.Interop.Visio
             return Center;
         }
 
-        internal void Draw(Graphics graphics, Pen pen, Font font)
+        /// <summary>
+        /// Draws the outline and text; toPixel maps page inches to pixels.
+        /// </summary>
+        internal void Draw(Graphics graphics, Func<PointF, PointF> toPixel)
         {
             RectangleF b = Bounds;
+            PointF center = toPixel(Center);
+            PointF[] outline;
             switch (Master.Outline)
             {
                 case "connector":
                     Cell begin, end;
                     if (!cells.TryGetValue("EndX", out end) || end.GluedTo == null)
                         return;
-                    PointF to = end.GluedTo.Shape.CellPoint(end.GluedTo.Name);
-                    PointF from = cells.TryGetValue("BeginX", out begin) && begin.GluedTo != null ? begin.GluedTo.Shape.CellPoint(begin.GluedTo.Name)
-                        : new PointF(to.X - 0.4f, to.Y);
-                    using (Pen arrow = (Pen)pen.Clone())
-                    {
-                        arrow.CustomEndCap = new AdjustableArrowCap(4, 6);
-                        graphics.DrawLine(arrow, from, to);
-                    }
-                    b = new RectangleF((from.X + to.X) / 2, (from.Y + to.Y) / 2, 0, 0);
+                    PointF to = toPixel(end.GluedTo.Shape.CellPoint(end.GluedTo.Name));
+                    PointF from = cells.TryGetValue("BeginX", out begin) && begin.GluedTo != null ? toPixel(begin.GluedTo.Shape.CellPoint(begin.GluedTo.Name))
+                        : new PointF(to.X - 40, to.Y);
+                    double angle = Math.Atan2(to.Y - from.Y, to.X - from.X);
+                    outline = new[] { from, to, new PointF(to.X - (float)(8 * Math.Cos(angle - 0.4)), to.Y - (float)(8 * Math.Sin(angle - 0.4))),
+                        to, new PointF(to.X - (float)(8 * Math.Cos(angle + 0.4)), to.Y - (float)(8 * Math.Sin(angle + 0.4))) };
+                    center = new PointF((from.X + to.X) / 2 + 10, (from.Y + to.Y) / 2);
                     break;
                 case "diamond":
-                    graphics.DrawPolygon(pen, new[] { new PointF(Center.X, b.Top), new PointF(b.Right, Center.Y), new PointF(Center.X, b.Bottom), new PointF(b.Left, Center.Y) });
+                    outline = new[] { new PointF(Center.X, b.Top), new PointF(b.Right, Center.Y), new PointF(Center.X, b.Bottom), new PointF(b.Left, Center.Y), new PointF(Center.X, b.Top) }.Select(toPixel).ToArray();
                     break;
                 case "parallelogram":
-                    graphics.DrawPolygon(pen, new[] { new PointF(b.Left + 0.15f, b.Top), new PointF(b.Right, b.Top), new PointF(b.Right - 0.15f, b.Bottom), new PointF(b.Left, b.Bottom) });
+                    outline = new[] { new PointF(b.Left + 0.15f, b.Top), new PointF(b.Right, b.Top), new PointF(b.Right - 0.15f, b.Bottom), new PointF(b.Left, b.Bottom), new PointF(b.Left + 0.15f, b.Top) }.Select(toPixel).ToArray();
                     break;
                 case "rounded":
-                    using (GraphicsPath path = new GraphicsPath())
-                    {
-                        path.AddArc(b.Left, b.Top, b.Height, b.Height, 90, 180);
-                        path.AddArc(b.Right - b.Height, b.Top, b.Height, b.Height, 270, 180);
-                        path.CloseFigure();
-                        graphics.DrawPath(pen, path);
-                    }
+                    outline = Enumerable.Range(0, 25).Select(k => k * Math.PI / 12 + Math.PI / 2).Select(a => new PointF(
+                        (Math.Cos(a) < 0 ? b.Left + b.Height / 2 : b.Right - b.Height / 2) + (float)(Math.Cos(a) * b.Height / 2), Center.Y + (float)(Math.Sin(a) * b.Height / 2))).Select(toPixel).ToArray();
                     break;
-                case "double circle":
-                    graphics.DrawEllipse(pen, RectangleF.Inflate(b, -0.04f, -0.04f));
-                    graphics.DrawEllipse(pen, b);
-                    break;
-                case "circle":
-                    graphics.DrawEllipse(pen, b);
+                case "rectangle":
+                    outline = new[] { new PointF(b.Left, b.Top), new PointF(b.Right, b.Top), new PointF(b.Right, b.Bottom), new PointF(b.Left, b.Bottom), new PointF(b.Left, b.Top) }.Select(toPixel).ToArray();
                     break;
                 default:
-                    graphics.DrawRectangle(pen, b.X, b.Y, b.Width, b.Height);
+                    outline = Ellipse(b, toPixel);
+                    if (Master.Outline == "double circle")
+                        graphics.DrawLines(Pens.Black, Ellipse(RectangleF.Inflate(b, -0.05f, -0.05f), toPixel));
                     break;
             }
+            graphics.DrawLines(Pens.Black, outline);
             StringFormat centered = new StringFormat() { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-            graphics.DrawString(Text, font, Brushes.Black, new PointF(b.X + b.Width / 2, b.Y + b.Height / 2), centered);
+            graphics.DrawString(Text, SystemFonts.DefaultFont, Brushes.Black, center, centered);
+        }
+
+        private static PointF[] Ellipse(RectangleF b, Func<PointF, PointF> toPixel)
+        {
+            return Enumerable.Range(0, 33).Select(k => k * Math.PI / 16).Select(a => toPixel(new PointF(
+                b.X + b.Width / 2 + (float)(Math.Cos(a) * b.Width / 2), b.Y + b.Height / 2 + (float)(Math.Sin(a) * b.Height / 2)))).ToArray();
         }
     }
 

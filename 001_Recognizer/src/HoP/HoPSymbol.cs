@@ -37,8 +37,7 @@ namespace Recognizer.HoP
             Strokes preprocessed = StrokesFilters.Preprocessing.Preprocess(strokes, false);
             IDescriptor descriptor = null;
 
-            // Codes 3 and 4 both build the exhaustive XY descriptor; 10 and unknown codes leave
-            // the descriptor null.
+            // 10 and unknown codes leave the descriptor null.
             switch (usedDescriptor)
             {
                 case 0:
@@ -54,7 +53,7 @@ namespace Recognizer.HoP
                     descriptor = new DescriptorExhaustiveXY(preprocessed);
                     break;
                 case 4:
-                    descriptor = new DescriptorExhaustiveXY(preprocessed);
+                    descriptor = new DescriptorExhaustiveA(preprocessed);
                     break;
                 case 5:
                     descriptor = new DescriptorComposed(preprocessed);
@@ -141,13 +140,8 @@ namespace Recognizer.HoP
         /// </summary>
         public void Save(string dirPath, bool saveStrokes)
         {
-            // Directory paths get a Windows separator so the file lands inside the directory,
-            // named after the symbol.
-            if (!dirPath.EndsWith("\\"))
-                dirPath += "\\";
-
             XmlDocument doc = Save(saveStrokes);
-            XmlUtils.WriteXmlDocumentToFile(doc, dirPath + Name + ".xml", false);
+            XmlUtils.WriteXmlDocumentToFile(doc, Path.Combine(dirPath, Name + ".xml"), false);
         }
 
         /// <summary>

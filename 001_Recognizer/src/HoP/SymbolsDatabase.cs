@@ -312,8 +312,7 @@ namespace Recognizer.HoP
 
         public void LoadUnipen(string dir)
         {
-            // Expects dir to end with a path separator, because the subpath is appended directly.
-            DirectoryInfo unipen = new DirectoryInfo(dir + "data\\1a\\");
+            DirectoryInfo unipen = new DirectoryInfo(Path.Combine(dir, "data", "1a"));
 
             if (!unipen.Exists)
                 return;
@@ -1125,7 +1124,7 @@ namespace Recognizer.HoP
                         bool bft = false;
                         for (int t1 = 0; t1 < symbols.Count; t1++)
                         {
-                            if (symbols[t1].Name.CompareTo("final state") == 0 && symbols[t1].Strokes.IsSubset(symbolsSym[j].Strokes))
+                            if (symbols[t1].Name.CompareTo("final_state") == 0 && symbols[t1].Strokes.IsSubset(symbolsSym[j].Strokes))
                             {
                                 bft = true;
                                 break;
@@ -1266,7 +1265,7 @@ namespace Recognizer.HoP
                         bool bft = false;
                         for (int t1 = 0; t1 < symbols.Count; t1++)
                         {
-                            if (symbols[t1].Name.CompareTo("final state") == 0 && symbols[t1].Strokes.IsSubset(symbolsSym[j].Strokes))
+                            if (symbols[t1].Name.CompareTo("final_state") == 0 && symbols[t1].Strokes.IsSubset(symbolsSym[j].Strokes))
                             {
                                 bft = true;
                                 break;

@@ -52,20 +52,25 @@ namespace Recognizer.StrokesClassification
         }
 
         /// <summary>
-        /// Confidence of the class at classIndex (classes in sorted order) for offline features.
+        /// Confidence of the class at classIndex, counting the classes in sorted order but those
+        /// named "nothing...", for offline features.
         /// </summary>
         public double ClassifyOfflineSimple(double[] featureVector, int classIndex)
         {
-            return Confidences(featureVector)[classIndex];
+            double[] confidences = Confidences(featureVector);
+            return confidences.Where((c, i) => !classes[i].StartsWith("nothing")).ElementAt(classIndex);
         }
 
         /// <summary>
-        /// All classes, the most confident first.
+        /// The classes voted for (all the most confident one when none is), the most confident
+        /// first.
         /// </summary>
         private List<RegressionResult> Results(double[] features)
         {
+            double[] decisions = Decisions(features);
             double[] confidences = Confidences(features);
             return classes.Select((c, i) => new RegressionResult() { symbolName = c, confidence = confidences[i] })
+                .Where((r, i) => decisions[i] > 0 || confidences[i] == confidences.Max())
                 .OrderByDescending(r => r.confidence).ToList();
         }
     }

@@ -15,6 +15,9 @@ namespace Recognizer.StrokesClassification
     {
         private const double C = 1;
         private const int EPOCHS = 200;
+        // decision values are scaled by this before the softmax, so that a row just beyond its
+        // margin is not taken as certain
+        private const double SOFTNESS = 0.75;
 
         // class labels in sorted order, and per class the weights of the standardized features
         // followed by the bias
@@ -52,9 +55,12 @@ namespace Recognizer.StrokesClassification
             {
                 means[d] = rows.Average(r => r[d]);
                 deviations[d] = Math.Sqrt(rows.Average(r => (r[d] - means[d]) * (r[d] - means[d])));
-                if (deviations[d] == 0)
-                    deviations[d] = 1;
             }
+            // a feature that hardly varies in training is scaled like a typical one, so that a
+            // new value of it does not dominate
+            double typical = deviations.OrderBy(v => v).ElementAt(dims / 2);
+            for (int d = 0; d < dims; d++)
+                deviations[d] = Math.Max(deviations[d], typical > 0 ? typical : 1);
             double[][] x = rows.Select(Standardize).ToArray();
 
             classes = rowLabels.Distinct().OrderBy(l => l, StringComparer.Ordinal).ToArray();
@@ -100,15 +106,24 @@ namespace Recognizer.StrokesClassification
         }
 
         /// <summary>
-        /// Confidence of each class (in the order of classes): the softmax of the decision values,
-        /// so they lie in [0, 1] and sum to 1.
+        /// Decision value of each class (in the order of classes): positive when the class is voted
+        /// for against the rest.
+        /// </summary>
+        protected double[] Decisions(double[] row)
+        {
+            double[] x = Standardize(row);
+            return weights.Select(w => w[x.Length] + x.Select((v, d) => v * w[d]).Sum()).ToArray();
+        }
+
+        /// <summary>
+        /// Confidence of each class: the softmax of the scaled decision values, so they lie in
+        /// [0, 1] and sum to 1.
         /// </summary>
         protected double[] Confidences(double[] row)
         {
-            double[] x = Standardize(row);
-            double[] scores = weights.Select(w => w[x.Length] + x.Select((v, d) => v * w[d]).Sum()).ToArray();
+            double[] scores = Decisions(row).Select(v => SOFTNESS * v).ToArray();
             double max = scores.Max();
-            double[] e = scores.Select(s => Math.Exp(s - max)).ToArray();
+            double[] e = scores.Select(v => Math.Exp(v - max)).ToArray();
             return e.Select(v => v / e.Sum()).ToArray();
         }
 
