@@ -1649,6 +1649,9 @@ namespace Recognizer.InkML
                                 break;
                             }
                         }
+                        // The last number has no separator after it.
+                        if (temp.Length != 0 && curPointId < 2)
+                            curPoint[curPointId] = (int)Math.Round(double.Parse(temp) * scaleFactor*sign);
                         x += curPoint[0];
                         y += curPoint[1];
                         point = new Point(point.X + x, point.Y + y); ;

@@ -238,7 +238,7 @@ namespace Recognizer.StrokeSegmentation
                     s1.split = true;
                     s1.ManagedId = s.ManagedId;
                     s1.mode = s.mode;
-                    s1.TimeStamp = s.TimeStamp + ps[0].T;
+                    s1.TimeStamp = s.TimeStamp + s[cuts[j]].T;
                     strokesSegmented.AddStroke(s1);
                 }
             }

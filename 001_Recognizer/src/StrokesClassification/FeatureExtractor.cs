@@ -19,9 +19,10 @@ namespace Recognizer.StrokesClassification
         /// <param name="strokes">Input strokes</param>
         public static List<double[]> ExtractUnaryFeatures(Strokes strokes)
         {
-            // One 17-slot feature vector is reused and overwritten for every stroke, so after the
-            // loop it holds only the last stroke's values.
+            // One 17-slot feature vector is reused and overwritten for every stroke; a copy of it
+            // is kept per stroke.
             double[] meanFeat = new double[17];
+            List<double[]> features = new List<double[]>();
             double gtl = 0, gtb = 0, gte = 0;
 
             // Averages of arc length, bounding-box diagonal and last timestamp over all strokes;
@@ -165,10 +166,10 @@ namespace Recognizer.StrokesClassification
                 // Feature 16. CoM_BB Culo de la distancia del centroide de mass al BB.
                 meanFeat[16] = u.Distance(pc) / si.Bounds.Diagonal();
                 #endregion
+                features.Add((double[])meanFeat.Clone());
             }
 
-            // The feature vector is computed but the method always returns null.
-            return null;
+            return features;
         }
 
         #region Convex Hull algorithm
