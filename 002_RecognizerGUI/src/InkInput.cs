@@ -755,8 +755,6 @@ namespace RecognizerGUI
                 }
 
                 Recognizer.Stroke stroke = Recognizer.StrokesConversion.MicrosoftStrokeToStroke(e.Stroke);
-                // The time stamp is local time in Windows file-time units.
-                stroke.TimeStamp = DateTime.Now.ToFileTime();
 
                 if (null != normalizationFilter)
                 {
@@ -766,6 +764,8 @@ namespace RecognizerGUI
                     Recognizer.Filters.CompoundFilter cf = new Recognizer.Filters.CompoundFilter(normalizationFilter.CreateInverseFilter(), new Recognizer.Filters.DistanceFilter(1, Recognizer.Distance.ManhattanDistance.GetInstance()));
                     stroke = new Recognizer.Stroke(cf.Filter(stroke.Points));
                 }
+                // The time stamp is local time in Windows file-time units.
+                stroke.TimeStamp = DateTime.Now.ToFileTime();
                 if (this.StylusButtonPressed)
                 {
                     // Strokes drawn while stylus button 0 is held are marked with mode 1.

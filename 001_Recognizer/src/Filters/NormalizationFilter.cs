@@ -125,7 +125,7 @@ namespace Recognizer.Filters
 
             return new Point(
                 normalized.X + deltaX * normalized.Width,
-                normalized.Y + deltaY * normalized.Height);
+                normalized.Y + deltaY * normalized.Height, point.T, point.P);
         }
 
         /// <summary>
@@ -160,7 +160,7 @@ namespace Recognizer.Filters
 
             return new Point(
                 deltaX * original.Width + original.X,
-                deltaY * original.Height + original.Y);
+                deltaY * original.Height + original.Y, point.T, point.P);
         }
 
         public NormalizationFilter CreateInverseFilter()
