@@ -245,9 +245,9 @@ namespace RecognizerGUI
             // The folder is kept so that Reload, Save All and Delete work against it.
             folder = directoryPath;
 
-            // The list is cleared before loading, so if Diagram.Load throws, only the files read
-            // so far remain listed.
-            diagrams.Clear();
+            // A fresh list is started before loading, so if Diagram.Load throws, Diagrams holds
+            // only the files read so far.
+            diagrams = new List<Diagram>();
 
             DirectoryInfo directory = new DirectoryInfo(directoryPath);
             FileInfo[] files = directory.GetFiles("*.inkml");
@@ -257,8 +257,8 @@ namespace RecognizerGUI
                 diagrams.Add(d);
             }
 
-            // Assigning the same list instance again would not rebind, so clearing first makes the
-            // ListBox show the reloaded contents.
+            // Binding the fresh list makes the ListBox show the reloaded contents; rebinding the
+            // same instance cleared to empty would leave the ListBox at its old position.
             listBoxDiagrams.DataSource = null;
             listBoxDiagrams.DataSource = diagrams;
         }
@@ -267,7 +267,7 @@ namespace RecognizerGUI
         {
             folder = directoryPath;
 
-            diagrams.Clear();
+            diagrams = new List<Diagram>();
 
             DirectoryInfo directory = new DirectoryInfo(directoryPath);
             FileInfo[] files = directory.GetFiles("*.csv");

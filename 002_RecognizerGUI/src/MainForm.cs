@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Forms;
 using Recognizer;
 
@@ -11,6 +12,7 @@ namespace RecognizerGUI
     {
         private DiagramList diagramList = new DiagramList();
         private InkInput inkInput = new InkInput();
+        private ComboBox editingMode = new ComboBox();
         private Diagram shownDiagram;
 
         public MainForm(string folder)
@@ -19,7 +21,15 @@ namespace RecognizerGUI
             ClientSize = new System.Drawing.Size(900, 600);
             diagramList.Dock = DockStyle.Left;
             inkInput.Dock = DockStyle.Fill;
+            inkInput.StrokesPadding = 5;
+            // Ink draws, Delete erases the clicked stroke, Select selects the strokes in a dragged
+            // box.
+            editingMode.Dock = DockStyle.Top;
+            editingMode.DropDownStyle = ComboBoxStyle.DropDownList;
+            editingMode.DataSource = Enum.GetValues(typeof(Microsoft.Ink.InkOverlayEditingMode));
+            editingMode.SelectedIndexChanged += (sender, e) => inkInput.EditingMode = (Microsoft.Ink.InkOverlayEditingMode)editingMode.SelectedItem;
             Controls.Add(inkInput);
+            Controls.Add(editingMode);
             Controls.Add(diagramList);
 
             diagramList.SelectedDiagramChanged += diagramList_SelectedDiagramChanged;

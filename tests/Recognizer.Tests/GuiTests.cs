@@ -50,6 +50,7 @@ namespace Recognizer.Tests
                 form.Show();
                 DiagramList list = form.Controls.OfType<DiagramList>().Single();
                 InkInput ink = form.Controls.OfType<InkInput>().Single();
+                ComboBox editingMode = form.Controls.OfType<ComboBox>().Single();
                 Assert.Equal(new[] { "flowchart1", "flowchart2", "flowchart3", "flowchart4" }, list.Diagrams.Select(d => d.Name).OrderBy(n => n));
 
                 list.SelectedIndex = list.Diagrams.ToList().FindIndex(d => d.Name == "flowchart2");
@@ -67,10 +68,10 @@ namespace Recognizer.Tests
 
                 Recognizer.Stroke deleted = null;
                 ink.StrokeDeleted += s => deleted = s;
-                ink.EditingMode = InkOverlayEditingMode.Delete;
+                editingMode.SelectedItem = InkOverlayEditingMode.Delete;
                 Drag(ink, MouseButtons.Left, new System.Drawing.Point(60, 40));
                 Assert.Same(added, deleted);
-                ink.EditingMode = InkOverlayEditingMode.Ink;
+                editingMode.SelectedItem = InkOverlayEditingMode.Ink;
                 Drag(ink, MouseButtons.Left, new System.Drawing.Point(20, 200), new System.Drawing.Point(150, 210));
 
                 int count = diagram.Strokes.Count;
@@ -86,6 +87,30 @@ namespace Recognizer.Tests
                 list.LoadFolderCSV(folder);
                 Assert.Equal(new[] { 2, 3 }, list.Diagrams.Single().Strokes.Select(s => s.Length));
                 Assert.Equal(new long[] { 0, 10 }, list.Diagrams.Single().Strokes[0].Points.Select(p => p.T));
+            }
+        }
+
+        [Fact]
+        public void DeletingTheLastDiagramLeavesAnEmptyList()
+        {
+            string folder = Repo.NewTempFolder();
+            File.Copy(Repo.Sample("flowchart", "flowchart2.inkml"), folder + "flowchart2.inkml");
+            using (MainForm form = new MainForm(folder))
+            {
+                form.Show();
+                DiagramList list = form.Controls.OfType<DiagramList>().Single();
+                // answers Yes in the confirmation box once it is open
+                Timer answer = new Timer() { Interval = 200, Enabled = true };
+                answer.Tick += (sender, e) =>
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList())
+                        box.Controls.OfType<Button>().Single(b => b.Text == "Yes").PerformClick();
+                };
+                Click(list, "Delete Selected");
+                answer.Dispose();
+
+                Assert.False(File.Exists(folder + "flowchart2.inkml"));
+                Assert.Equal(0, list.Count);
             }
         }
 
