@@ -94,6 +94,14 @@ namespace Recognizer.Tests
             Strokes pieces = MergeFC.SegmentStrokes(new Strokes(v));
             Assert.Equal(v[10], pieces[1][0]);
             Assert.Equal(v[10].T, pieces[1].TimeStamp);
+
+            // three straight legs with jitter are cut within a point of their two corners, a straight
+            // stroke not at all
+            Func<int, double> jitter = i => (i * 7 % 5 - 2) * 0.5;
+            Stroke legs = new Stroke(Enumerable.Range(0, 61).Select(i => i <= 20 ? new Point(i * 10, jitter(i)) : i <= 40 ? new Point(200 + jitter(i), (i - 20) * 10) : new Point(200 + (i - 40) * 10, 200 + jitter(i))));
+            HeuristicPolylineSegmentor heuristic = new HeuristicPolylineSegmentor(0.3);
+            Assert.Equal(new[] { 0, 20, 40 }, heuristic.Segment(legs).Select(c => (int)Math.Round(c / 10.0) * 10));
+            Assert.Equal(new[] { 0 }, heuristic.Segment(new Stroke(Enumerable.Range(0, 40).Select(i => new Point(i * 10, jitter(i))))));
         }
 
         [Fact]

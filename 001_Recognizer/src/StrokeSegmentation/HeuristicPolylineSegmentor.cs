@@ -21,6 +21,10 @@ namespace Recognizer.StrokeSegmentation
             EuclideanDistance d = EuclideanDistance.GetInstance();
 
             int p1 = 0;
+            int peak = 0;
+            List<int> result = new List<int>();
+            //beginning of stroke
+            result.Add(0);
             // Endpoints are skipped, so the first and last entries of values stay 0.
             for (int k = 1; k < points.Count-1; k++)
             {
@@ -55,8 +59,24 @@ namespace Recognizer.StrokeSegmentation
                 {
                     values[k] = 0.0;
                 }
+
+                // The score peaks at a corner, the last point up to which the run from p1 stays
+                // close to its chord; a peak needs two points between p1 and k. Once the score has
+                // stayed under threshold times the peak for two points, the peak is cut and starts
+                // the next run, which is scored again from the point after it.
+                if (k - p1 > 2 && values[k] > values[peak])
+                {
+                    peak = k;
+                }
+                else if (Math.Max(values[k - 1], values[k]) < threshold * values[peak])
+                {
+                    result.Add(peak);
+                    p1 = peak;
+                    values[peak] = 0.0;
+                    k = p1;
+                }
             }
-            return null;
+            return result;
         }
     }
 }
