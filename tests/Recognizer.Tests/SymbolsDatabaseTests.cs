@@ -38,6 +38,9 @@ namespace Recognizer.Tests
             database.LoadInkml(Repo.Folder("flowchart"), "list.txt");
             Assert.Equal(new[] { "arrow", "connection", "data", "decision", "process", "terminator" }, database.Symbols.Select(s => s.Name).OrderBy(n => n));
             Assert.Equal(6, database["process"].Count);
+            // an arrow's head and shaft repeat its strokes, which count once
+            HoPSymbol arrows = database["arrow"];
+            Assert.All(Enumerable.Range(0, arrows.Count), i => Assert.Equal(arrows[i].Strokes.Distinct().Count(), arrows[i].Strokes.Count));
             database.AddSymbol("process", Box(0, 0, 4000, 2000));
             database.AddSymbol("circle", Box(0, 0, 10, 10));
             Assert.Equal(7, database["process"].Count);
@@ -50,6 +53,7 @@ namespace Recognizer.Tests
             SymbolsDatabase text = new SymbolsDatabase(Repo.NewTempFolder(), SymbolsDatabase.DESCRIPTOR_SIMPLE_XY, false);
             text.LoadInkmlText(Repo.Folder("flowchart"), "list.txt");
             Assert.Equal(new[] { "non-text", "text" }, text.Symbols.Select(s => s.Name).OrderBy(n => n));
+            Assert.Equal(File.ReadAllLines(Repo.Sample("flowchart", "list.txt")).Sum(f => InkML.InkmlLoader.LoadStrokes(Repo.Sample("flowchart", f)).Count), text["non-text"].Count + text["text"].Count);
         }
 
         [Fact]

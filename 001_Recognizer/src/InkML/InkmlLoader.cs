@@ -808,6 +808,7 @@ namespace Recognizer.InkML
 
                 for (int j = 0; j < strokeElements.Count; j++)
                 {
+                    if (strokeElements[j].ParentNode != groupElement) continue;
                     s.AddStroke(strokes[int.Parse(strokeElements[j].Attributes.GetNamedItem(TRACE_INDEX_ATTRIBUTE).InnerText)]);
                 }
 
@@ -846,6 +847,7 @@ namespace Recognizer.InkML
 
                 for (int j = 0; j < strokeElements.Count; j++)
                 {
+                    if (strokeElements[j].ParentNode != groupElement) continue;
                     s.AddStroke(strokes[int.Parse(strokeElements[j].Attributes.GetNamedItem(TRACE_INDEX_ATTRIBUTE).InnerText)]);
                 }
 
@@ -928,6 +930,7 @@ namespace Recognizer.InkML
 
                 for (int j = 0; j < strokeElements.Count; j++)
                 {
+                    if (strokeElements[j].ParentNode != groupElement) continue;
                     s.AddStroke(strokes[int.Parse(strokeElements[j].Attributes.GetNamedItem(TRACE_INDEX_ATTRIBUTE).InnerText)]);
                 }
 
@@ -981,6 +984,7 @@ namespace Recognizer.InkML
 
                     for (int j = 0; j < strokeElements.Count; j++)
                     {
+                        if (strokeElements[j].ParentNode != groupElement) continue;
                         s.AddStroke(strokes[int.Parse(strokeElements[j].Attributes.GetNamedItem(TRACE_INDEX_ATTRIBUTE).InnerText)]);
                     }
 
@@ -1070,6 +1074,7 @@ namespace Recognizer.InkML
 
                     for (int j = 0; j < strokeElements.Count; j++)
                     {
+                        if (strokeElements[j].ParentNode != groupElement) continue;
                         s.AddStroke(strokes[int.Parse(strokeElements[j].Attributes.GetNamedItem(TRACE_INDEX_ATTRIBUTE).InnerText)]);
                     }
 
@@ -1192,6 +1197,7 @@ namespace Recognizer.InkML
 
                     for (int j = 0; j < strokeElements.Count; j++)
                     {
+                        if (strokeElements[j].ParentNode != groupElement) continue;
                         s.AddStroke(strokes[int.Parse(strokeElements[j].Attributes.GetNamedItem(TRACE_INDEX_ATTRIBUTE).InnerText)]);
                     }
 
@@ -1267,6 +1273,7 @@ namespace Recognizer.InkML
 
                 for (int j = 0; j < strokeElements.Count; j++)
                 {
+                    if (strokeElements[j].ParentNode != groupElement) continue;
                     
                     Strokes s = new Strokes();
                     s.AddStroke(strokes[int.Parse(strokeElements[j].Attributes.GetNamedItem(TRACE_INDEX_ATTRIBUTE).InnerText)]);
