@@ -27,7 +27,7 @@ namespace RecognizerGUI
             editingMode.Dock = DockStyle.Top;
             editingMode.DropDownStyle = ComboBoxStyle.DropDownList;
             editingMode.DataSource = Enum.GetValues(typeof(Microsoft.Ink.InkOverlayEditingMode));
-            editingMode.SelectedIndexChanged += (sender, e) => inkInput.EditingMode = (Microsoft.Ink.InkOverlayEditingMode)editingMode.SelectedItem;
+            editingMode.SelectedIndexChanged += editingMode_SelectedIndexChanged;
             Controls.Add(inkInput);
             Controls.Add(editingMode);
             Controls.Add(diagramList);
@@ -44,6 +44,11 @@ namespace RecognizerGUI
         {
             shownDiagram = diagram;
             inkInput.ShowStrokes(diagram.Strokes, true);
+        }
+
+        private void editingMode_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            inkInput.EditingMode = (Microsoft.Ink.InkOverlayEditingMode)editingMode.SelectedItem;
         }
 
         private void inkInput_StrokeAdded(Stroke stroke)
