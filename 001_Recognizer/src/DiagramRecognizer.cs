@@ -684,6 +684,7 @@ namespace Recognizer
                         continue;
                     }
 
+                    double confidence = foundSymbols[i].confidence;
                     for (int j = 0; j < shapesInRange.Count; j++)
                     {
                         if (j == 0)
@@ -691,7 +692,7 @@ namespace Recognizer
                             // Closer contact gives higher confidence: at exactly 0.35 of the
                             // median diagonal the factor is 0.5.
                             double dist = SigmaFunctionArrow(distances[j], diagram.medianDiagonalShapes * 0.35);
-                            foundSymbols[i].confidence *= dist;
+                            foundSymbols[i].confidence = confidence * dist;
                             foundSymbols[i].toSymbol = shapesInRange[j];
                         }
                         else
@@ -699,7 +700,7 @@ namespace Recognizer
                             HoP.SymbolInstance newArrow = foundSymbols[i].Clone(diagram.Strokes);
                             newArrow.toSymbol = shapesInRange[j];
                             double dist = SigmaFunctionArrow(distances[j], diagram.medianDiagonalShapes * 0.35);
-                            newArrow.confidence *= dist;
+                            newArrow.confidence = confidence * dist;
                             foundSymbols.Add(newArrow);
                         }
                     }

@@ -127,10 +127,7 @@ namespace Recognizer
 
         public bool IsCentroidInside(Strokes strokes, double shrinkRatio = 0)
         {
-           // This reads the other group's bounds field directly rather than its Bounds property,
-           // so the centroid comes from whatever value that field held last, which is not
-           // recomputed here.
-           PointF p = new PointF((float)Utils.CenterX(strokes.bounds), (float)Utils.CenterY(strokes.bounds));
+           PointF p = new PointF((float)Utils.CenterX(strokes.Bounds), (float)Utils.CenterY(strokes.Bounds));
             if (shrinkRatio != 0)
             {
                 RectangleF b = new RectangleF(Bounds.Location, Bounds.Size);

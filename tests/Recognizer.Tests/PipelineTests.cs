@@ -43,26 +43,71 @@ namespace Recognizer.Tests
             Assert.Equal("arrow arrow arrow arrow arrow decision process process terminator terminator", Names(diagram.Symbols));
             Assert.Contains("decision(11)>process(15)", diagram.Symbols.Where(s => s.Name == "arrow").Select(Link));
             Assert.Contains("terminator(0)>process(6,7)", diagram.Symbols.Where(s => s.Name == "arrow").Select(Link));
+            // a reversed arrow's ends: the shaft's tail at the decision, its tip at the process
+            SymbolInstance reversed = diagram.Symbols.Single(s => s.Name == "arrow" && s.Strokes.SortedStrokesID.SequenceEqual(new[] { 26, 27 }));
+            reversed.fromSymbol.Strokes.ClosestPoint(diagram.Strokes[reversed.fromPoint.strokeId][reversed.fromPoint.pointId], out double fromGap);
+            reversed.fromSymbol.Strokes.ClosestPoint(diagram.Strokes[reversed.toPoint.strokeId][reversed.toPoint.pointId], out double toGap);
+            Assert.True(fromGap < toGap);
             Assert.Equal(7, texts.Count);
             Assert.Equal("???", texts.Single(t => t.Strokes.SortedStrokesID.SequenceEqual(new[] { 12, 13, 14 })).text);
             Assert.All(diagram.Relations, r => Assert.All(r.SymbolParticipants, s => Assert.Contains(s, diagram.Symbols)));
         }
 
-        [Fact]
-        public void AutomatonIsRecognizedFromItsInk()
+        static void RecognizeAutomaton(Diagram diagram)
         {
             Repo.UseRootAsWorkingDirectory();
-            Diagram diagram = Diagram.Load(Repo.Sample("automata", "automaton1.inkml"));
             DiagramRecognizer recognizer = new DiagramRecognizer(diagram);
             recognizer.DetectSymbolCandidatesOfflineAutomata(new MSVMRegressionClassifier(CLS, "symbolsFA"), new ModeDetectionTNT("GalsazaTntFA", 0.8), new ArrowDetectorPositioning("FCinkML"));
             recognizer.FilterSymbolsOnStrokesAdvanced(10);
             recognizer.RefineTextSymbolsConfidencesFA();
             recognizer.FindRelationsOffline();
             Assert.True(recognizer.MaxSumToulbarOfflineFA(Repo.NewTempFolder()));
+        }
+
+        [Fact]
+        public void AutomatonIsRecognizedFromItsInk()
+        {
+            Diagram diagram = Diagram.Load(Repo.Sample("automata", "automaton1.inkml"));
+            RecognizeAutomaton(diagram);
 
             Assert.Equal("arrow arrow_in final_state state", Names(diagram.Symbols));
             Assert.Equal("state(0)>final_state(3,4)", Link(diagram.Symbols.Single(s => s.Name == "arrow")));
             Assert.Equal("state", diagram.Symbols.Single(s => s.Name == "arrow_in").toSymbol.Name);
+        }
+
+        [Fact]
+        public void ArrowsTakeTheirMostConfidentReading()
+        {
+            // the initial arrow moved so that it enters the final state, next to its inner circle
+            Diagram automaton = Diagram.Load(Repo.Sample("automata", "automaton1.inkml"));
+            new Strokes(automaton.Strokes[7], automaton.Strokes[8]).Translate(6392, 776);
+            RecognizeAutomaton(automaton);
+            SymbolInstance initial = automaton.Symbols.Single(s => s.Name == "arrow_in");
+            Assert.Equal("final_state(3,4)", initial.toSymbol.Name + initial.toSymbol.Strokes);
+
+            // two boxes close together, the shaft drawn upwards, the head at the lower box
+            List<Point> box = new List<Point> { new Point(0, 0), new Point(4000, 0), new Point(4000, 2000), new Point(0, 2000), new Point(0, 0) };
+            List<Stroke> strokes = new List<Stroke> { Polyline(box, 0, 40), Polyline(box, 2900, 40), Polyline(new[] { new Point(2000, 2850), new Point(2000, 2050) }, 0, 20),
+                Polyline(new[] { new Point(1600, 2350), new Point(2000, 2850), new Point(2400, 2350) }, 0, 10) };
+            foreach (double top in new double[] { 0, 2900 })
+                for (int k = 0; k < 3; k++)
+                    strokes.Add(Polyline(new[] { new Point(1500 + k * 350, 850), new Point(1650 + k * 350, 1150), new Point(1750 + k * 350, 850) }, top, 6));
+            Diagram boxes = new Diagram("boxes", new Strokes(strokes.Select((s, i) => { s.Id = i; s.TimeStamp = i * 1000; return s; })));
+            new DiagramRecognizer(boxes).DetectSymbolCandidatesOffline(new MSVMRegressionClassifier(CLS, "symbolsFC"), new MSVMRegressionClassifier(CLS, "symbolsFCsimple"), new ModeDetectionTNT("GalsazaTntFCinkML", 1.3), null);
+            Assert.Equal("process(0)>process(1)", Link(boxes.Symbols.Single(s => s.Name == "arrow")));
+        }
+
+        /// <summary>
+        /// The corners joined by n points a leg, moved down by dy.
+        /// </summary>
+        static Stroke Polyline(IList<Point> corners, double dy, int n)
+        {
+            List<Point> points = new List<Point>();
+            for (int c = 0; c + 1 < corners.Count; c++)
+                for (int i = 0; i < n; i++)
+                    points.Add(new Point(corners[c].X + (corners[c + 1].X - corners[c].X) * i / n, dy + corners[c].Y + (corners[c + 1].Y - corners[c].Y) * i / n, points.Count * 8));
+            points.Add(new Point(corners.Last().X, dy + corners.Last().Y, points.Count * 8));
+            return new Stroke(points);
         }
 
         [Fact]

@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
 using Recognizer;
+using Recognizer.HoP;
+using Recognizer.StrokeSegmentation;
+using Recognizer.StrokesClassification;
 using Xunit;
 
 namespace Recognizer.Tests
@@ -54,6 +58,35 @@ namespace Recognizer.Tests
             square.Rotate(Math.PI / 2);
             Assert.Equal(new Point(100, 0), square[0][0]);
             Assert.Equal(new Point(100, 100), square[0][1]);
+        }
+
+        [Fact]
+        public void ClassificationFeaturesAndSegmentationRules()
+        {
+            // the text probability returned is the one the stroke keeps
+            Stroke scribble = new Stroke(Enumerable.Range(0, 60).Select(i => new Point(100 * Math.Cos(i * 0.9) + i * 15, 100 * Math.Sin(i * 0.9), i * 8)));
+            Assert.Equal(new EntropyClassifier(8, 2).Classify(scribble), scribble.textProbability);
+
+            // points are centred on the pooled mean and divided by the pooled variance: x runs
+            // 0, 20, .., 80 in both symbols, mean 40 and variance 800
+            List<SymbolInstance> symbols = new[] { 0, 50 }.Select(x => new SymbolInstance(new Strokes(new Stroke(Enumerable.Range(0, 5).Select(i => new Point(x + i * 20, i * 40))))) { Name = "process" }).ToList();
+            List<string> rows = new List<string>();
+            ModeDetectionFeatures.GetSymbolFeaturesString(symbols, rows);
+            Assert.StartsWith("-0.05,", rows[0]);
+
+            // a group's centroid is taken from its current bounds
+            Assert.True(new Strokes(Box(0, 1000, 1000, 1000, 1000)).IsCentroidInside(new Strokes(Box(1, 1400, 1400, 200, 200))));
+
+            // no piece between cuts is left shorter than the distance threshold
+            Point[] corners = { new Point(0, 0), new Point(1000, 0), new Point(900, 50), new Point(1000, 100), new Point(0, 100) };
+            List<Point> polyline = new List<Point>();
+            for (int c = 0; c < 4; c++)
+                for (double t = 0; t < corners[c].Distance(corners[c + 1]); t += 25)
+                    polyline.Add(corners[c] + t / corners[c].Distance(corners[c + 1]) * (corners[c + 1] - corners[c]));
+            polyline.Add(corners[4]);
+            List<int> cuts = MergeFC.GetSplitPoints(new Stroke(polyline));
+            for (int i = 1; i < cuts.Count; i++)
+                Assert.True(Enumerable.Range(cuts[i - 1], cuts[i] - cuts[i - 1]).Sum(k => polyline[k].Distance(polyline[k + 1])) >= 300);
         }
 
         [Fact]

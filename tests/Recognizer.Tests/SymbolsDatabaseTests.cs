@@ -120,6 +120,22 @@ namespace Recognizer.Tests
         }
 
         [Fact]
+        public void DescriptorsCountEveryPointAndTime()
+        {
+            // the position grid counts every point once
+            IDescriptor loop = new DescriptorLoop(new Strokes(new Stroke(Enumerable.Range(0, 21).Select(i => new Point(i * 50, i * 25, i * 8)))));
+            Assert.Equal(1, loop.Values.Skip(2 + 2 * 8).Sum(), 9);
+
+            // strokes drawn a second apart, with file-time stamps, are joined as if their point
+            // times already held the offsets from the first stroke
+            Func<bool, Strokes> strokes = stamped => new Strokes(Enumerable.Range(0, 3).Select(k => new Stroke(k,
+                Enumerable.Range(0, 10).Select(j => new Point(k * 300 + j * 20, j * 40, (long)(30 * Math.Sqrt(j)) + (stamped ? 0 : k * 1000))))
+                { TimeStamp = new DateTime(2026, 1, 1).ToFileTime() + (stamped ? k * 10000000L : 0) }));
+            Assert.Equal(new DescriptorT(strokes(false)).Values, new DescriptorT(strokes(true)).Values);
+            Assert.Equal(new DescriptorXYT(strokes(false)).Values, new DescriptorXYT(strokes(true)).Values);
+        }
+
+        [Fact]
         public void ReadsUnipenFiles()
         {
             string folder = Repo.NewTempFolder();
@@ -146,6 +162,7 @@ namespace Recognizer.Tests
             string name = Path.Combine(Repo.NewTempFolder(), "db");
             database.Export(name);
             Assert.Equal(database.SymbolInstances.Count, File.ReadAllLines(name + "Labels.txt").Length);
+            Assert.Equal(database.SymbolInstances.Count, File.ReadAllLines(name + "Descriptors.txt").Length);
 
             Strokes strokes = Diagram.Load(Repo.Sample("automata", "automaton1.inkml")).Strokes;
             double[][] features = ModeDetectionFeatures.GetFeaturesSuperultra(strokes);

@@ -85,9 +85,7 @@ namespace Recognizer.HoP {
 
             PrepareBoxes(strokes.Bounds);
 
-            // Starts at 1, so the first point is never counted, yet the cells are divided by the
-            // full count.
-            for (int i = 1; i < points.Count; i++)
+            for (int i = 0; i < points.Count; i++)
                 AssignPointsToHistogram(points[i], 2 + 2 * binSize);
             
             for (int i = 2 + 2 * binSize; i < 2 + 2 * binSize + grid*grid; i++)

@@ -55,10 +55,9 @@ namespace Recognizer.HoP
 
                 if (i > 0)
                 {
-                    // Each stroke's point times are shifted by the gap in milliseconds between its
-                    // timestamp and the previous stroke's timestamp. Only the last gap is added,
-                    // and earlier ones do not accumulate.
-                    DateTime time1 = new DateTime(strokes[i - 1].TimeStamp);
+                    // Each stroke's point times are shifted by the distance in milliseconds of its
+                    // timestamp from the first stroke's timestamp.
+                    DateTime time1 = new DateTime(strokes[0].TimeStamp);
                     DateTime time2 = new DateTime(strokes[i].TimeStamp);
                     TimeSpan ts = time2 - time1;
                     offset = (int)ts.TotalMilliseconds;

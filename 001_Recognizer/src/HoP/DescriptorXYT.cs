@@ -62,9 +62,9 @@ namespace Recognizer.HoP
                 // Lo primero es ver cuan separados en milisegundos estan los trazos el uno del otro
                 if (i != 0)
                 {
-                    // Gap between the start timestamps of consecutive strokes in milliseconds,
+                    // Distance in milliseconds of this stroke's start from the first stroke's,
                     // added to the points of the current stroke.
-                    DateTime tl = new DateTime(strokes[i - 1].TimeStamp);
+                    DateTime tl = new DateTime(strokes[0].TimeStamp);
                     DateTime tit = new DateTime(strokes[i].TimeStamp);
                     TimeSpan t = tit - tl;
                     timeShift = (int)t.TotalMilliseconds;
@@ -75,12 +75,13 @@ namespace Recognizer.HoP
                     maxDeltaX = Math.Max(Math.Abs(strokes[i].Points[j].X - strokes[i].Points[j - 1].X), maxDeltaX);
                     maxDeltaY = Math.Max(Math.Abs(strokes[i].Points[j].Y - strokes[i].Points[j - 1].Y), maxDeltaY);
                     maxDeltaT = Math.Max(Math.Abs(strokes[i].Points[j].T - strokes[i].Points[j - 1].T), maxDeltaT);
+                }
 
-                    // Only points j-1 are shifted, so the last point of each stroke keeps its
-                    // original T.
-                    Point p = strokes[i].Points[j - 1];
+                for (int j = 0; j < strokes[i].Points.Count; j++)
+                {
+                    Point p = strokes[i].Points[j];
                     p.T += timeShift;
-                    strokes[i].Points[j - 1] = p;
+                    strokes[i].Points[j] = p;
                 }
 
                 points.AddRange(strokes[i].Points);

@@ -2152,7 +2152,7 @@ namespace Recognizer.HoP
 
         /// <summary>
         /// Writes descriptors and labels line by line in SymbolInstances order. Each descriptor
-        /// line except the last also carries ";\n", which gives an extra line break.
+        /// line except the last ends with ";".
         /// </summary>
         public void Export(string databaseName)
         {
@@ -2173,10 +2173,8 @@ namespace Recognizer.HoP
                         temp += " ";
                 }
 
-                // The descriptor text embeds a newline, so the two files do not match line for
-                // line.
                 if (i != symbols.Count - 1)
-                    temp += ";\n";
+                    temp += ";";
 
                 descs[i] = temp;
                 lables[i] = symbols[i].Name;
@@ -2294,9 +2292,7 @@ namespace Recognizer.HoP
             int righthBestFirst = 0;
             int rightOccurenceN = 0;
             int rightInFive = 0;
-            // The correct class must appear among the first 2 classes after grouping, despite the
-            // "five" in the name and the report text.
-            int RIGHT_AMONG_FIVE = 2;
+            int RIGHT_AMONG_FIVE = 5;
             int MAX_REGARD_OCCURENCES = 5;
 
             foreach (SymbolInstance inst in instances)

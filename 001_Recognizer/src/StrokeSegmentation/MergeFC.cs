@@ -194,15 +194,17 @@ namespace Recognizer.StrokeSegmentation
                     {
                         // Never removes either end when only the two ends remain; otherwise drops
                         // the later cut, except the earlier is dropped when it scores not lower
-                        // and is not the start.
+                        // and is not the start. Either way it steps back so the new neighbour
+                        // pair is checked again.
                         if (i != 0 || i + 1 != cutsAllowed.Count - 1)
                             if (i==0 || curv[cutsAllowed[i]] < curv[cutsAllowed[i+1]])
+                            {
                                 cutsAllowed.RemoveAt(i + 1);
+                                i--;
+                            }
                             else
                             {
                                 cutsAllowed.RemoveAt(i);
-                                // Steps back so the new neighbour pair at the same position is
-                                // checked again.
                                 i--;
                             }
                     }

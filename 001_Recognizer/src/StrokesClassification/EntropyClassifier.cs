@@ -91,9 +91,7 @@ namespace Recognizer.StrokesClassification
 			// probability of stroke contain text
 			double H = SigmaFunction(entropy);
 			stroke.textProbability = H;
-			// The sigma value is mapped through the same curve a second time, so the returned
-			// value differs from the one stored on the stroke.
-			return 1 - Math.Exp(-lambda * H);
+			return H;
 		}
 
 		public void ClassifyGroups(Strokes strokes)

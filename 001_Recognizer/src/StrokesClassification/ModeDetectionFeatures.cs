@@ -711,10 +711,10 @@ namespace Recognizer.StrokesClassification
 
                 }
             }
-            mx = mx / counterz;
-            my = my / counterz;
-            mxy = mxy / counterz;
-            myy = myy / counterz;
+            vx = vx / counterz;
+            vy = vy / counterz;
+            vxy = vxy / counterz;
+            vyy = vyy / counterz;
 
 
             for (int i = 0; i < li1.Count; i++)

@@ -546,13 +546,13 @@ namespace Recognizer.SymbolDetection
                     instance.head = candBeg;
                     instance.fromSymbol = symbol2;
                     instance.toSymbol = symbol1;
-                    fromPoint.strokeId = candidate.strokes.Last().Id;
-                    fromPoint.pointId = candidate.strokes.Last().Points.IndexOf(candidate.toA);
+                    fromPoint.strokeId = unsegmentedStrokeEnd.Id;
+                    fromPoint.pointId = unsegmentedStrokeEnd.Points.IndexOf(candidate.toA);
                     int toCpt = -1;
                     double dist;
                     Point[] shortpath;
-                    if (symbol2.GetConnectionPoints() != null) {
-                        shortpath = new Point[] { symbol2.ClosestConnectionPoint(candidate.toA, out dist, out toCpt), candidate.toA };
+                    if (symbol1.GetConnectionPoints() != null) {
+                        shortpath = new Point[] { symbol1.ClosestConnectionPoint(candidate.fromA, out dist, out toCpt), candidate.fromA };
                     }
                     else {
                         double dist1;

@@ -634,8 +634,8 @@ namespace Recognizer.SymbolDetection
 
             List<SymbolInstance> newFoundArrows = new List<SymbolInstance>();
 
-            // Collapses candidates that have the same stroke set. Each group keeps the first entry
-            // after sorting the group with CompareByConfidence.
+            // Collapses candidates that have the same stroke set. Each group keeps its most
+            // confident entry, first after sorting the group with CompareByConfidence.
             while (foundArrows.Count > 0)
             {
                 SymbolInstance instance = foundArrows[0];
@@ -1038,7 +1038,7 @@ namespace Recognizer.SymbolDetection
         {
             if (a.confidence == b.confidence)
                 return 0;
-            else if (a.confidence > b.confidence)
+            else if (a.confidence < b.confidence)
                 return 1;
             else
                 return -1;
