@@ -197,16 +197,13 @@ namespace Recognizer.StrokeSegmentation
                         // and is not the start. Either way it steps back so the new neighbour
                         // pair is checked again.
                         if (i != 0 || i + 1 != cutsAllowed.Count - 1)
+                        {
                             if (i==0 || curv[cutsAllowed[i]] < curv[cutsAllowed[i+1]])
-                            {
                                 cutsAllowed.RemoveAt(i + 1);
-                                i--;
-                            }
                             else
-                            {
                                 cutsAllowed.RemoveAt(i);
-                                i--;
-                            }
+                            i--;
+                        }
                     }
                 }
             }

@@ -10,7 +10,6 @@ namespace Recognizer.StrokesClassification
 		private int bins;
 		private double binSize;
 		private double threshold;
-		private double lambda;
 		private int timeDiff = 500; // strokes witch has time difference beetween them less than timeDiff ms will be unified
 		private int spaceDiff = 500;
 
@@ -19,7 +18,6 @@ namespace Recognizer.StrokesClassification
 			this.bins = bins;
 			binSize = Math.PI / bins;
 			this.threshold = threshold;
-			lambda = -(Math.Log(0.5) / threshold);
 		}
 
 		public List<double> Classify(Strokes strokes)
