@@ -2119,6 +2119,10 @@ namespace Recognizer
                 start = DateTime.Now;
                 using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(processStart))
                 {
+                    // Both pipes are read while the solver runs, so a large output cannot fill
+                    // one and stall it.
+                    var outputRead = process.StandardOutput.ReadToEndAsync();
+                    var errorsRead = process.StandardError.ReadToEndAsync();
                     // Waits at most 60 minutes; on timeout the process is killed and no symbols
                     // are changed.
                     bool res = process.WaitForExit((int)TimeSpan.FromMinutes(60).TotalMilliseconds);
@@ -2130,20 +2134,18 @@ namespace Recognizer
                     end = DateTime.Now;
                     maxsumTime = end - start;
 
-                    // Output is read only after the process exits. A very large output could fill
-                    // the redirected pipe and stall the solver before exit.
-                    var output = process.StandardOutput;
+                    var output = new StringReader(outputRead.Result);
                     List<string> lines1 = new List<string>();
-                    while (!output.EndOfStream)
+                    while (output.Peek() >= 0)
                     {
                         lines1.Add(output.ReadLine());
                     }
                     if (lines1.Count > 0)
                         File.WriteAllLines(prefix + "output.txt", lines1.ToArray());
 
-                    var errors = process.StandardError;
+                    var errors = new StringReader(errorsRead.Result);
                     List<string> lines2 = new List<string>();
-                    while (!errors.EndOfStream)
+                    while (errors.Peek() >= 0)
                     {
                         lines2.Add(errors.ReadLine());
                     }
@@ -2174,9 +2176,7 @@ namespace Recognizer
             } while (!solution.Exists);
 
             TimeSpan elapsed = DateTime.Now - time;
-            // Only the minutes and seconds parts are counted, so any whole hours in the elapsed
-            // time are dropped.
-            maxsum_time = elapsed.Minutes * 60 + elapsed.Seconds;
+            maxsum_time = (int)elapsed.TotalSeconds;
             maxsum_nodes = diagram.Symbols.Count;
             maxsum_relations = softRelations.Count + numberOfNegations + arrows.Count * 2;
             StreamReader sr = solution.OpenText();
@@ -2305,6 +2305,10 @@ namespace Recognizer
                 start = DateTime.Now;
                 using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(processStart))
                 {
+                    // Both pipes are read while the solver runs, so a large output cannot fill
+                    // one and stall it.
+                    var outputRead = process.StandardOutput.ReadToEndAsync();
+                    var errorsRead = process.StandardError.ReadToEndAsync();
                     bool res = process.WaitForExit((int)TimeSpan.FromMinutes(60).TotalMilliseconds);
                     if (!res)
                     {
@@ -2314,18 +2318,18 @@ namespace Recognizer
                     end = DateTime.Now;
                     maxsumTime = end - start;
 
-                    var output = process.StandardOutput;
+                    var output = new StringReader(outputRead.Result);
                     List<string> lines1 = new List<string>();
-                    while (!output.EndOfStream)
+                    while (output.Peek() >= 0)
                     {
                         lines1.Add(output.ReadLine());
                     }
                     if (lines1.Count > 0)
                         File.WriteAllLines(prefix + "output.txt", lines1.ToArray());
 
-                    var errors = process.StandardError;
+                    var errors = new StringReader(errorsRead.Result);
                     List<string> lines2 = new List<string>();
-                    while (!errors.EndOfStream)
+                    while (errors.Peek() >= 0)
                     {
                         lines2.Add(errors.ReadLine());
                     }
@@ -2354,7 +2358,7 @@ namespace Recognizer
             } while (!solution.Exists);
 
             TimeSpan elapsed = DateTime.Now - time;
-            maxsum_time = elapsed.Minutes * 60 + elapsed.Seconds;
+            maxsum_time = (int)elapsed.TotalSeconds;
             maxsum_nodes = diagram.Symbols.Count;
             maxsum_relations = softRelations.Count + numberOfNegations + arrows.Count * 2;
             StreamReader sr = solution.OpenText();

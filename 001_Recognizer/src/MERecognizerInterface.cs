@@ -40,6 +40,7 @@ namespace Recognizer
         public string Recognizer(Strokes strokes)
         {
             Pattern_ex[] p = new Pattern_ex[strokes.Count];
+            GCHandle[] pointPins = new GCHandle[strokes.Count];
 
             for (int i = 0; i < strokes.Count; ++i)
             {
@@ -58,8 +59,9 @@ namespace Recognizer
                 }
 
                 // Each point array stays pinned so its address remains valid while the native call
-                // reads it; the handles are never freed here.
+                // reads it; the handles are freed once it returns.
                 GCHandle ptspin = GCHandle.Alloc(points, GCHandleType.Pinned);
+                pointPins[i] = ptspin;
 
                 p1.points = ptspin.AddrOfPinnedObject();
                 p1.n = points.Length;
@@ -73,6 +75,9 @@ namespace Recognizer
             // p.Length is the stroke count; the native side walks each Pattern_ex's points using
             // n.
             Int32 resLen = MERecognizerInterface.MERecognize(pin.AddrOfPinnedObject(), p.Length, ref results);
+            pin.Free();
+            foreach (GCHandle ptspin in pointPins)
+                ptspin.Free();
 
             Result_ex[] res = new Result_ex[resLen];
 
@@ -85,8 +90,8 @@ namespace Recognizer
                 results += Marshal.SizeOf(currRes);
             }
 
-            // Only the first result is returned, so a zero result count throws here.
-            return res[0].result;
+            // Only the first result is returned; with no result there is none.
+            return resLen > 0 ? res[0].result : null;
         }
     }
 }

@@ -46,10 +46,9 @@ namespace Recognizer
         {
             get
             {
-                // Bounds are cached until InvalidateFeatures runs. RemoveStrokes, RemoveStrokeAt,
-                // RemoveLast, RemoveStroke, the indexer setter and changes made through
-                // StrokesList do not invalidate, so after those the cached value can describe the
-                // old strokes.
+                // Bounds are cached until InvalidateFeatures runs. The indexer setter and changes
+                // made through StrokesList do not invalidate, so after those the cached value can
+                // describe the old strokes.
                 if (!isBoundsSet)
                 {
                     bounds = GetBounds();
@@ -497,22 +496,26 @@ namespace Recognizer
         public void RemoveStrokes()
         {
             strokes.Clear();
+            InvalidateFeatures();
         }
 
         public void RemoveStrokeAt(int i)
         {
             strokes.RemoveAt(i);
+            InvalidateFeatures();
         }
 
         public void RemoveLast()
         {
             if (strokes.Count > 0)
                 strokes.RemoveAt(strokes.Count-1);
+            InvalidateFeatures();
         }
 
         public void RemoveStroke(Stroke stroke)
         {
             strokes.Remove(stroke);
+            InvalidateFeatures();
         }
 
         public bool IsSharingStrokes(Strokes strokes2)
@@ -643,12 +646,15 @@ namespace Recognizer
             // the number actually present, deserialization fails. The cache is not invalidated
             // here.
             int count = int.Parse(reader.GetAttribute(COUNT_ATTRIBUTE));
+            // A group of no strokes is written as an empty element, which has no end tag to read.
+            bool isEmpty = reader.IsEmptyElement;
             strokes = new List<Stroke>();
             reader.ReadStartElement(STROKES_ELEMENT);
             XmlSerializer s = new XmlSerializer(typeof(Stroke));
             for (int i = 0; i < count; i++)
                 strokes.Add((Stroke) s.Deserialize(reader));
-            reader.ReadEndElement();
+            if (!isEmpty)
+                reader.ReadEndElement();
         }
 
         public void WriteXml(XmlWriter writer)

@@ -117,7 +117,7 @@ namespace Recognizer
         private static bool IsHexadecimalDigit(char c)
         {
             c = char.ToLower(c);
-            return char.IsDigit(c) || 'a' <= c && c <= 'f';
+            return '0' <= c && c <= '9' || 'a' <= c && c <= 'f';
         }
     }
 }

@@ -307,7 +307,7 @@ namespace Recognizer
             // list[0].
             for (int i = 0; i < count; i++)
             {
-                if (list[i].CompareTo(best) == -1)
+                if (list[i].CompareTo(best) < 0)
                 {
                     bestIdx = i;
                     best = list[i];
@@ -327,7 +327,7 @@ namespace Recognizer
             // Ties keep the first index here too. An empty list throws at list[0].
             for (int i = 0; i < count; i++)
             {
-                if (list[i].CompareTo(best) == 1)
+                if (list[i].CompareTo(best) > 0)
                 {
                     bestIdx = i;
                     best = list[i];

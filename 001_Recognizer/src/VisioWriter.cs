@@ -56,6 +56,11 @@ namespace Recognizer
             Dictionary<int, Visio.Shape> shapes = new Dictionary<int, Visio.Shape>();
             Dictionary<int, Visio.Shape> arrows = new Dictionary<int, Visio.Shape>();
 
+            // An instance quit by an earlier hidden call is replaced by a new one.
+            if (visapp == null)
+            {
+                visapp = new Visio.Application();
+            }
             if (!visible)
             {
                 visapp.Visible = false;
@@ -64,9 +69,9 @@ namespace Recognizer
             // are dropped on its page.
             visapp.Documents.Add("BASFLO_U.VSTX");
             Visio.Page page = visapp.ActivePage;
-            // The two open flags are added together into one short so the stencil opens docked and
+            // The two open flags are combined into one short so the stencil opens docked and
             // minimized.
-            short FstDocAll = (short)(Visio.VisOpenSaveArgs.visOpenDocked + Visio.VisOpenSaveArgs.visOpenMinimized);
+            short FstDocAll = (short)(Visio.VisOpenSaveArgs.visOpenDocked | Visio.VisOpenSaveArgs.visOpenMinimized);
             Visio.Document document = visapp.Documents.OpenEx("BASFLO_U.VSSX", FstDocAll);
             // Rebuilt on each call because the masters belong to the stencil document opened just
             // above. The keys must match Diagram.Shape.type values, or the lookup when dropping
@@ -82,7 +87,7 @@ namespace Recognizer
             int x = 0, y = 0;
             List<int> w_list = new List<int>(), h_list = new List<int>();
             // The median width and height of every shape except the first become the grid step.
-            // With a single shape the lists stay empty and the indexing below throws.
+            // With a single shape the lists stay empty and no step is needed.
             for (int i=1; i<simple_db_shapes.Count; i++)//do not take the first shape (terminator)
             {
                 w_list.Add(simple_db_shapes[i].w);
@@ -91,8 +96,8 @@ namespace Recognizer
             w_list.Sort();
             h_list.Sort();
             // Upper median: for widths {40,60,80,100}, Count/2 is 2, so x is 80.
-            x = w_list[w_list.Count / 2];
-            y = h_list[h_list.Count / 2];
+            x = w_list.Count > 0 ? w_list[w_list.Count / 2] : 0;
+            y = h_list.Count > 0 ? h_list[h_list.Count / 2] : 0;
             // The vertical step is cut to three quarters of the median height. A median height of
             // 40 gives y = 30. A result of 0, from a median height of 1 or less, makes the later
             // division throw.
@@ -176,11 +181,11 @@ namespace Recognizer
             // returned image lives.
             bmp = new System.Drawing.Bitmap("C:\\visidiag" + runs + ".png");
 
-            // Visio is only quit when hidden, and visapp still points to the quit instance, so a
-            // later call on this object goes through that quit instance.
+            // Visio is only quit when hidden; a later call on this object starts a new instance.
             if (!visible)
             {
                 visapp.Quit();
+                visapp = null;
             }
 
             return bmp;
@@ -189,14 +194,19 @@ namespace Recognizer
 
         /// <summary>
         /// Builds a fixed two-shape sample page with two connectors and exports it; the recognized
-        /// diagram is not used. It replaces visapp with a new Visio instance.
+        /// diagram is not used. It quits the running Visio instance and replaces visapp with a new
+        /// one.
         /// </summary>
         public void SaveDiagram()
         {
+            if (visapp != null)
+            {
+                visapp.Quit();
+            }
             visapp = new Microsoft.Office.Interop.Visio.Application();
             visapp.Documents.Add("BASFLO_U.VSTX");
             Visio.Page page = visapp.ActivePage;
-            short FstDocAll = (short)(Visio.VisOpenSaveArgs.visOpenDocked + Visio.VisOpenSaveArgs.visOpenMinimized);
+            short FstDocAll = (short)(Visio.VisOpenSaveArgs.visOpenDocked | Visio.VisOpenSaveArgs.visOpenMinimized);
             Visio.Document document = visapp.Documents.OpenEx("BASFLO_U.VSSX", FstDocAll);
             Array names;
             document.Masters.GetNames(out names);
@@ -249,13 +259,18 @@ namespace Recognizer
             Dictionary<int, Visio.Shape> shapes = new Dictionary<int, Visio.Shape>();
             Dictionary<int, Visio.Shape> arrows = new Dictionary<int, Visio.Shape>();
 
+            // An instance quit by an earlier hidden call is replaced by a new one.
+            if (visapp == null)
+            {
+                visapp = new Visio.Application();
+            }
             if (!visible)
             {
                 visapp.Visible = false;
             }
             visapp.Documents.Add("DATFLO_U.VSTX");
             Visio.Page page = visapp.ActivePage;
-            short FstDocAll = (short)(Visio.VisOpenSaveArgs.visOpenDocked + Visio.VisOpenSaveArgs.visOpenMinimized);
+            short FstDocAll = (short)(Visio.VisOpenSaveArgs.visOpenDocked | Visio.VisOpenSaveArgs.visOpenMinimized);
             Visio.Document document = visapp.Documents.OpenEx("DATFLO_U.VSSX", FstDocAll);
             masters = new Dictionary<string, Visio.Master>();
             // Only these three keys exist, so every shape type in the FA representation must be
@@ -273,8 +288,8 @@ namespace Recognizer
             }
             w_list.Sort();
             h_list.Sort();
-            x = w_list[w_list.Count / 2];
-            y = h_list[h_list.Count / 2];
+            x = w_list.Count > 0 ? w_list[w_list.Count / 2] : 0;
+            y = h_list.Count > 0 ? h_list[h_list.Count / 2] : 0;
             y = (int)((y / 4.0) * 3.0);
 
 
@@ -356,6 +371,7 @@ namespace Recognizer
             if (!visible)
             {
                 visapp.Quit();
+                visapp = null;
             }
 
             return bmp;

@@ -350,9 +350,9 @@ namespace Recognizer
         public static XmlElement AppendTextElement(XmlElement parentElement, string name, string text)
         {
             XmlElement element = parentElement.OwnerDocument.CreateElement(name);
-            // The text is set through InnerXml, so it is parsed as markup; a plain "<" or "&" in
-            // the text throws instead of being escaped.
-            element.InnerXml = text;
+            // The text is plain text, not markup; an empty text adds no text node.
+            if (text.Length > 0)
+                element.InnerText = text;
             parentElement.AppendChild(element);
             return element;
         }
@@ -368,7 +368,8 @@ namespace Recognizer
         public static XmlElement AppendTextElement(XmlElement parentElement, string name, string text, string xmlns)
         {
             XmlElement element = parentElement.OwnerDocument.CreateElement(name, xmlns);
-            element.InnerXml = text;
+            if (text.Length > 0)
+                element.InnerText = text;
             parentElement.AppendChild(element);
             return element;
         }

@@ -156,13 +156,14 @@ namespace RecognizerGUI
             FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog();
             folderBrowserDialog.ShowNewFolderButton = false;
             var result = folderBrowserDialog.ShowDialog(this);
+            string path = folderBrowserDialog.SelectedPath;
+            folderBrowserDialog.Dispose();
             // A cancelled dialog keeps the current folder and list.
             if (result != DialogResult.OK)
             {
                 return;
             }
 
-            string path = folderBrowserDialog.SelectedPath;
             if (path == null || path.Trim().Length == 0)
             {
                 return;
@@ -221,10 +222,12 @@ namespace RecognizerGUI
 
         private void listBoxDiagrams_SelectedIndexChanged(object sender, EventArgs e)
         {
-            // Falls back to the first item so subscribers always receive a diagram. This
-            // assignment raises this handler again with index 0.
+            // Falls back to the first item so subscribers always receive a diagram; an empty list
+            // has none to hand on. This assignment raises this handler again with index 0.
             if (listBoxDiagrams.SelectedIndex == -1)
             {
+                if (listBoxDiagrams.Items.Count == 0)
+                    return;
                 listBoxDiagrams.SelectedIndex = 0;
             }
 

@@ -61,7 +61,7 @@ namespace RecognizerGUI
 
 			public DataInterestMask DataInterest
 			{
-				get { return DataInterestMask.StylusOutOfRange |
+				get { return DataInterestMask.StylusInRange | DataInterestMask.StylusOutOfRange |
 					DataInterestMask.StylusButtonUp | DataInterestMask.StylusButtonDown; }
 			}
 
@@ -192,9 +192,9 @@ namespace RecognizerGUI
                 List<Recognizer.Stroke> selectedStrokes = new List<Recognizer.Stroke>();
                 foreach (Microsoft.Ink.Stroke stroke in inkOverlay.Selection)
                 {
-                    // Every selected ink stroke must have an entry in strokesMap, or the indexer
-                    // throws KeyNotFoundException.
-                    selectedStrokes.Add(strokesMap[stroke.Id]);
+                    // A canceled ink stroke has no entry in strokesMap and is left out.
+                    if (strokesMap.ContainsKey(stroke.Id))
+                        selectedStrokes.Add(strokesMap[stroke.Id]);
                 }
                 return selectedStrokes;
             }
@@ -427,13 +427,15 @@ namespace RecognizerGUI
         public void DeleteLastStroke()
         {
             bool tryAgain = true;
-            // The delete is retried after any exception for as long as strokes remain. strokesMap
-            // is not touched here.
+            // The delete is retried after any exception for as long as strokes remain. The
+            // deleted stroke's entry in strokesMap goes with it.
             while (tryAgain && Ink.Strokes.Count > 0)
             {
                 try
                 {
-                    Ink.DeleteStroke(Ink.Strokes[Ink.Strokes.Count - 1]);
+                    Microsoft.Ink.Stroke last = Ink.Strokes[Ink.Strokes.Count - 1];
+                    Ink.DeleteStroke(last);
+                    strokesMap.Remove(last.Id);
                     tryAgain = false;
                 }
                 catch(Exception)
@@ -634,7 +636,9 @@ namespace RecognizerGUI
                 selectedPixelCoordsLabel.Top = selectedPixel.Y + SELECTED_PIXEL_SIZE + 1;
                 selectedPixelCoordsLabel.Text = string.Format("{0} ", selectedPointIndex);
                 Recognizer.Stroke stroke;
-                if (strokesMap.TryGetValue(mstroke.Id, out stroke))
+                // A stroke drawn over normalized ink is stored with fewer points than the ink
+                // stroke, so a late ink point may have no stored point.
+                if (strokesMap.TryGetValue(mstroke.Id, out stroke) && selectedPointIndex < stroke.Points.Count)
                 {
                     Recognizer.Point nsp = stroke.Points[selectedPointIndex];
                     selectedPixelCoordsLabel.Text += string.Format("[{0},{1}]", nsp.X, nsp.Y);
@@ -788,10 +792,10 @@ namespace RecognizerGUI
             {
                 foreach (Microsoft.Ink.Stroke mstroke in e.StrokesToDelete)
                 {
-                    if (null != StrokeDeleted)
+                    if (null != StrokeDeleted && strokesMap.ContainsKey(mstroke.Id))
                     {
-                        // StrokeDeleted is raised before the entry is removed. The indexer throws
-                        // KeyNotFoundException for a stroke that has no entry.
+                        // StrokeDeleted is raised before the entry is removed. A canceled stroke
+                        // has no entry and is not reported.
                         StrokeDeleted(strokesMap[mstroke.Id]);
                     }
                     strokesMap.Remove(mstroke.Id);

@@ -1,6 +1,7 @@
 // Stand-in for the handwriting recognizer of Microsoft.Ink (Tablet PC SDK, Windows only). No
 // handwriting recognizer can be had here: a recognition answers '?' for each stroke, with poor
 // confidence, so that the code that asks for text runs.
+using System;
 using System.Linq;
 
 namespace Microsoft.Ink
@@ -9,8 +10,13 @@ namespace Microsoft.Ink
 
     public enum RecognitionConfidence { Strong, Intermediate, Poor }
 
-    public class Recognizers
+    // Nothing native is held here, so Dispose has nothing to release.
+    public class Recognizers : IDisposable
     {
+        public void Dispose()
+        {
+        }
+
         public Recognizer GetDefaultRecognizer(int languageId)
         {
             return new Recognizer();
@@ -25,8 +31,12 @@ namespace Microsoft.Ink
         }
     }
 
-    public class RecognizerContext
+    public class RecognizerContext : IDisposable
     {
+        public void Dispose()
+        {
+        }
+
         public Strokes Strokes { get; set; }
 
         public RecognitionResult Recognize(out RecognitionStatus status)

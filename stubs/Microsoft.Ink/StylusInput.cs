@@ -14,7 +14,8 @@ namespace Microsoft.StylusInput
     {
         StylusOutOfRange = 1,
         StylusButtonUp = 2,
-        StylusButtonDown = 4
+        StylusButtonDown = 4,
+        StylusInRange = 8
     }
 
     public interface IStylusSyncPlugin

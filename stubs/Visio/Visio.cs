@@ -10,10 +10,10 @@ using System.Linq;
 
 namespace Microsoft.Office.Interop.Visio
 {
-    public static class VisOpenSaveArgs
+    public enum VisOpenSaveArgs
     {
-        public const short visOpenDocked = 1;
-        public const short visOpenMinimized = 2;
+        visOpenDocked = 1,
+        visOpenMinimized = 2
     }
 
     public class Application

@@ -103,6 +103,12 @@ namespace Recognizer.Tests
             Assert.Equal(530, diamond.Length);
             Assert.NotEqual(box, diamond);
             Assert.Null(extractor.ExtractOfflineFeatures(new Pattern(new Strokes())));
+
+            // turned over its diagonal, a shape swaps the x and y values of each sector
+            Func<bool, Strokes> ell = turned => new Strokes(new Stroke(Enumerable.Range(0, 30).Select(i => i < 20 ? new Point(i * 30, 0) : new Point(570, (i - 19) * 60)).Select(p => turned ? new Point(p.Y, p.X) : p)));
+            short[] upright = new Normalizer().Normalize(new Pattern(ell(false)), 64), across = new Normalizer().Normalize(new Pattern(ell(true)), 64);
+            for (int i = 0; i < 18; i++)
+                Assert.InRange(across[i] - upright[i % 6 < 3 ? i + 3 : i - 3], -1, 1);
         }
 
         [Fact]

@@ -55,6 +55,8 @@ namespace Recognizer.Tests
 
             Assert.Empty(new SingleLinkageClustering<double>(new double[0], new Gap()).GetClusters(1));
             Assert.Equal(new[] { 3.0 }, new SingleLinkageClustering<double>(new[] { 3.0 }, new Gap()).GetClusters(1).Single());
+            Assert.Empty(new CompleteLinkageClustering<double>(new double[0], new Gap()).GetClusters(1));
+            Assert.Equal(new[] { 3.0 }, new CompleteLinkageClustering<double>(new[] { 3.0 }, new Gap()).GetClusters(1).Single());
         }
 
         [Fact]
@@ -125,6 +127,9 @@ namespace Recognizer.Tests
             Assert.Equal(5, asCircle.ConnectionPoints.Count);
             Assert.Null(circles.Classify(line));
             Assert.Null(Recognizer.RANSAC.RANSAC.Run(Recognizer.RANSAC.LineModel.GetInstance(), new Stroke(new[] { new Point(1, 1) }), 0.99, 10, 50, out double error));
+            // no circle passes through three points on a line; a bend gives one
+            Assert.Null(Recognizer.RANSAC.CircleModel.GetInstance().GetCircle(new Point(0, 0), new Point(1, 1), new Point(2, 2)));
+            Assert.Equal(new[] { 0.5, 1.5 }, Recognizer.RANSAC.CircleModel.GetInstance().GetCircle(new Point(0, 0), new Point(1, 0), new Point(2, 1)).Take(2));
         }
 
         [Fact]

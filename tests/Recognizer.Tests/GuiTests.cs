@@ -179,8 +179,30 @@ namespace Recognizer.Tests
                     Assert.Equal(size, image.Size);
                 Assert.True(size.Width > 10);
 
+                // a stroke drawn over the normalized ink keeps fewer points than the ink stroke
+                ink.EditingMode = InkOverlayEditingMode.Ink;
+                System.Drawing.Point start = new System.Drawing.Point(300, 60);
+                Drag(ink, MouseButtons.Left, start, start, start, new System.Drawing.Point(380, 60));
+                Assert.Equal(2, ink.GetStrokes().Last().Length);
+                Drag(ink, MouseButtons.Middle, new System.Drawing.Point(380, 60));
+                Assert.Equal(3, pointIndex);
+
+                // a canceled stroke is not stored: selecting and erasing it hand on nothing
+                ink.Canceled = true;
+                Drag(ink, MouseButtons.Left, new System.Drawing.Point(300, 20), new System.Drawing.Point(380, 20));
+                ink.EditingMode = InkOverlayEditingMode.Select;
+                Drag(ink, MouseButtons.Left, new System.Drawing.Point(290, 10), new System.Drawing.Point(390, 30));
+                Assert.Empty(ink.SelectedStrokes);
+                Recognizer.Stroke deleted = null;
+                ink.StrokeDeleted += s => deleted = s;
+                ink.EditingMode = InkOverlayEditingMode.Delete;
+                Drag(ink, MouseButtons.Left, new System.Drawing.Point(340, 20));
+                Assert.Null(deleted);
+                Assert.Equal(3, ink.Ink.Strokes.Count);
+
                 ink.DeleteLastStroke();
-                Assert.Equal(1, ink.Ink.Strokes.Count);
+                Assert.Equal(2, ink.Ink.Strokes.Count);
+                Assert.Equal(strokes, ink.GetStrokes());
                 ink.Clear();
                 Assert.Equal(0, ink.Ink.Strokes.Count);
                 Assert.Empty(ink.GetStrokes());

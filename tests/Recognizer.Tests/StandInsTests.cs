@@ -56,6 +56,9 @@ namespace Recognizer.Tests
             // a stricter threshold leaves the box alone as a shape too; a lone stroke is a shape
             Assert.Equal(new[] { 0, 0, 0, 0, 0 }, new ModeDetectionGALSAZA(1, 100).ModeDetection(Letters()));
             Assert.Equal(new[] { 1 }, new ModeDetectionTNT("dictionary", 2).ModeDetection(new Strokes(Box(0, 0, 0, 10, 10))));
+            // no strokes, no labels
+            Assert.Empty(new ModeDetectionGALSAZAAutomata(1, 2).ModeDetectionAutomata(new Strokes()));
+            Assert.Empty(new ModeDetectionGALSAZAAutomataNormalized(2).ModeDetectionAutomataNormalized(new Strokes()));
         }
 
         [Fact]
@@ -116,9 +119,14 @@ namespace Recognizer.Tests
             Assert.Equal(7, labels.Count);
             Assert.Equal(2, labels.Count(l => l.type == Diagram.Label.LABEL_TEXT_CONNECTION));
 
-            System.Drawing.Bitmap picture = new VisioWriter().GetImageRepre(flowchart, 3, false, 2);
+            VisioWriter writer = new VisioWriter();
+            System.Drawing.Bitmap picture = writer.GetImageRepre(flowchart, 3, false, 2);
             Assert.True(picture.Width > 100 && picture.Height > picture.Width);
             Assert.True(File.Exists("C:\\visidiag3.png"));
+            // the hidden instance was quit; the next picture starts a new one
+            Assert.False(writer.Ready);
+            flowchart.Symbols = flowchart.AnnotatedSymbols.Where(s => s.Name == "terminator").Take(1).ToList();
+            Assert.NotNull(writer.GetImageRepre(flowchart, 5, false, 1));
 
             Diagram automaton = Diagram.Load(Repo.Sample("automata", "automaton1.inkml"));
             automaton.Symbols = automaton.AnnotatedSymbols;
@@ -126,6 +134,8 @@ namespace Recognizer.Tests
             Assert.Equal(new[] { "state", "final_state" }, shapes.Select(s => s.type));
             Assert.Null(connections.Single(c => c.from == -1).cpf);
             Assert.NotNull(new VisioWriter().GetImageRepreFA(automaton, 4, false));
+            automaton.Symbols = automaton.AnnotatedSymbols.Where(s => s.Name == "state").ToList();
+            Assert.NotNull(new VisioWriter().GetImageRepreFA(automaton, 6, false));
 
             new VisioWriter().SaveDiagram();
             Assert.True(File.Exists("C:\\visidiag.png"));

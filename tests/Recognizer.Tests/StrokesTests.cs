@@ -36,6 +36,8 @@ namespace Recognizer.Tests
             Assert.Equal(Math.Sqrt(30 * 30 + 25 * 25), d, 6);
 
             Assert.Same(box, strokes.Largest(0.5).Single());
+            strokes.RemoveStroke(line);
+            Assert.Equal(new System.Drawing.RectangleF(0, 0, 100, 50), strokes.Bounds);
             Assert.True(new Strokes(box).IsCentroidInside(Box(2, 40, 20, 10, 10)));
         }
 
@@ -103,6 +105,10 @@ namespace Recognizer.Tests
             Assert.True(strokes.Equals(read));
             Assert.Equal(strokes[0].Points.Select(p => new { p.X, p.Y, p.T }), read[0].Points.Select(p => new { p.X, p.Y, p.T }));
             Assert.Equal(1234, read[0].TimeStamp);
+
+            writer = new StringWriter();
+            serializer.Serialize(writer, new Strokes());
+            Assert.Equal(0, ((Strokes)serializer.Deserialize(new StringReader(writer.ToString()))).Count);
         }
     }
 }

@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using System.Xml.Serialization;
 using Recognizer.HoP;
 using Recognizer.StrokesClassification;
 using Xunit;
@@ -29,6 +34,25 @@ namespace Recognizer.Tests
             for (int i = 0; i < diamond[0].Length; i++)
                 diamond[0][i] = new Point(diamond[0][i].X, diamond[0][i].Y, i * i);
             return diamond;
+        }
+
+        /// <summary>
+        /// Writes the descriptor into an element and reads it back into a new one.
+        /// </summary>
+        static IDescriptor ReadBack(IDescriptor descriptor)
+        {
+            StringBuilder xml = new StringBuilder();
+            using (XmlWriter writer = XmlWriter.Create(xml))
+            {
+                writer.WriteStartElement("descriptor");
+                ((IXmlSerializable)descriptor).WriteXml(writer);
+                writer.WriteEndElement();
+            }
+            IDescriptor read = (IDescriptor)Activator.CreateInstance(descriptor.GetType());
+            XmlReader reader = XmlReader.Create(new StringReader(xml.ToString()));
+            reader.MoveToContent();
+            ((IXmlSerializable)read).ReadXml(reader);
+            return read;
         }
 
         [Fact]
@@ -71,6 +95,32 @@ namespace Recognizer.Tests
             SymbolInstance original = database["state"][1], loaded = read["state"][1];
             Assert.Equal(original.Descriptor.Values.Select(v => Math.Round(v, 12)), loaded.Descriptor.Values.Select(v => Math.Round(v, 12)));
             Assert.Equal(original.Strokes[0].Points.Select(p => p.Y), loaded.Strokes[0].Points.Select(p => p.Y));
+
+            // an upper-case extension is a symbol file too
+            File.Copy(Path.Combine(folder, "state.xml"), Path.Combine(folder, "State.XML"));
+            Assert.Equal(read["state"].Count, HoPSymbol.Load(new FileInfo(Path.Combine(folder, "State.XML"))).Count);
+        }
+
+        [Fact]
+        public void NumbersAreWrittenWithADecimalPointUnderACommaCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("cs-CZ");
+            try
+            {
+                Strokes box = Box(0, 0, 4000, 2000);
+                foreach (IDescriptor descriptor in new IDescriptor[] { new DescriptorAngles(box), new DescriptorLoop(box), new DescriptorSpecific(box), new DescriptorT(box), new DescriptorXY(box), new DescriptorXYT(box) })
+                    Assert.Equal(descriptor.Values.Select(v => Math.Round(v, 9)), ReadBack(descriptor).Values.Select(v => Math.Round(v, 9)));
+
+                // five values a point, separated by commas
+                List<string> rows = new List<string>();
+                ModeDetectionFeatures.GetFeaturesString(new Strokes(box[0], box[0]), rows);
+                Assert.All(rows[0].Split('|')[0].Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries), point => Assert.Equal(5, point.Split(',').Length));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -117,6 +167,35 @@ namespace Recognizer.Tests
             Assert.Equal(90, new DescriptorComposed(box).Values.Length);
             Assert.Equal(51, new DescriptorSpecific(box).Values.Length);
             Assert.Equal(-1, new DescriptorExhaustiveA(box).Distance(new DescriptorExhaustiveXY(box)));
+            DescriptorOffline offline = new DescriptorOffline(box);
+            Assert.InRange(offline.Dist2Prob(offline.Distance(new DescriptorOffline(diamond))), 0, 1);
+        }
+
+        [Fact]
+        public void DescriptorsOfDegenerateStrokes()
+        {
+            // a tap has no time steps: its histograms stay empty instead of NaN
+            Strokes tap = new Strokes(new Stroke(0, new[] { new Point(10, 10, 0) }));
+            Assert.DoesNotContain(new DescriptorT(tap).Values, double.IsNaN);
+            Assert.DoesNotContain(new DescriptorXYT(tap).Values, double.IsNaN);
+
+            // a full reversal is counted like any other turn
+            Strokes back = new Strokes(new Stroke(0, new[] { new Point(0, 0, 0), new Point(100, 0, 10), new Point(0, 0, 20), new Point(0, 100, 30) }));
+            IDescriptor loop = new DescriptorLoop(back);
+            Assert.Equal(1, loop.Values.Skip(2).Take(8).Sum(), 9);
+            Assert.Equal(1, loop.Values.Skip(10).Take(8).Sum(), 9);
+
+            // no strokes, or a stroke of one point, make no arrow
+            Assert.All(new DescriptorArrows(new Strokes()).Values, v => Assert.Equal(-10, v));
+            Strokes head = new Strokes(), shaft = new Strokes();
+            Assert.True(new DescriptorArrows().FindArrow(tap, ref head, ref shaft));
+            Assert.Null(shaft);
+
+            // a text has no connection points
+            double distance;
+            int cpt;
+            new SymbolInstance(tap) { Name = "text" }.ClosestConnectionPoint(new Point(0, 0), out distance, out cpt);
+            Assert.Equal(double.MaxValue, distance);
         }
 
         [Fact]
@@ -169,6 +248,8 @@ namespace Recognizer.Tests
             Assert.Equal(strokes.Count, features.Length);
             Assert.All(features, f => Assert.Equal(3 * 92, f.Length));
             Assert.Equal(new double[92], features[0].Take(92));
+            // a lone stroke has no neighbour on either side
+            Assert.Equal(new double[92], ModeDetectionFeatures.GetFeaturesSuperultra(new Strokes(strokes[0]))[0].Skip(2 * 92));
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Threading;
@@ -13,12 +14,14 @@ namespace Recognizer.Tests
         {
             XmlDocument document = XmlUtils.CreateUtfDocument();
             XmlElement root = XmlUtils.AppendElement(document, "diagram");
-            XmlUtils.AppendTextElement(root, "name", "flow");
+            XmlUtils.AppendTextElement(root, "name", "flow & <text>");
+            XmlUtils.AppendTextElement(root, "note", "a < b", "urn:notes");
             string path = Path.GetTempFileName();
             XmlUtils.WriteXmlDocumentToFile(document, path, false);
 
             XmlDocument read = XmlUtils.ReadXmlDocumentFromFile(path);
-            Assert.Equal("flow", XmlUtils.GetTextElement(read.DocumentElement, "name"));
+            Assert.Equal("flow & <text>", XmlUtils.GetTextElement(read.DocumentElement, "name"));
+            Assert.Equal("a < b", read.DocumentElement.LastChild.InnerText);
         }
 
         [Fact]
@@ -39,6 +42,14 @@ namespace Recognizer.Tests
             Assert.Equal("a\\u010d\\u005cu0041", escaped);
             Assert.Equal("a\u010d\\u0041", UnicodeUtils.ParseUnicodeString(escaped));
             Assert.Equal("\\u12", UnicodeUtils.ParseUnicodeString("\\u12"));
+        }
+
+        [Fact]
+        public void IndexOfMinAndMaxFollowTheComparisonSign()
+        {
+            // char comparison gives the difference of the codes, not just -1 or 1
+            Assert.Equal(1, new List<char> { 'c', 'a', 'b' }.IndexOfMin());
+            Assert.Equal(1, new List<char> { 'a', 'c', 'b' }.IndexOfMax());
         }
 
         [Fact]

@@ -151,6 +151,10 @@ namespace Recognizer.Clustering
 
         public List<List<T>> GetClusters(double distThresh)
         {
+            // With no link there is nothing to cut: each element is its own cluster.
+            if (links.Count == 0)
+                return nodes.Select(n => n.elements).ToList();
+
             List<List<T>> clusters = new List<List<T>>();
 
             Stack<Link<T>> toProcess = new Stack<Link<T>>();

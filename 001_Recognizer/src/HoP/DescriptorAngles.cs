@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
@@ -147,7 +148,7 @@ namespace Recognizer.HoP
             description = new double[descStr.Length];
             for (int i = 0; i < descStr.Length; i++)
             {
-                description[i] = Double.Parse(descStr[i]);
+                description[i] = Double.Parse(descStr[i], CultureInfo.InvariantCulture);
             }
         }
 
@@ -156,7 +157,7 @@ namespace Recognizer.HoP
             string desc = "";
             for (int i = 0; i < description.Length; i++)
             {
-                desc += description[i].ToString();
+                desc += description[i].ToString(CultureInfo.InvariantCulture);
 
                 if (i < description.Length - 1)
                 {

@@ -87,9 +87,7 @@ namespace Recognizer.HoP
             //if minimum requirements not fulfilled - return outlier
             if (strokes.Count < 2)
             {
-                // Only strokes[0] is read here, so an empty collection throws instead of giving
-                // outliers.
-                if (strokes[0].Points.Count < 4)
+                if (strokes.Count == 0 || strokes[0].Points.Count < 4)
                 {
                     for (int j = 0; j < description.Length; j++)
                         description[j] = outlier;
@@ -133,7 +131,8 @@ namespace Recognizer.HoP
         {
             if (strokes.Count == 0)
                 return false;
-            if (strokes.Count == 1)
+            // A stroke of one point cannot be split and leaves no shaft.
+            if (strokes.Count == 1 && strokes[0].Points.Count > 1)
                     strokes = SplitHead(strokes);
 
             double dist = 0;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Serialization;
 using System.Xml;
@@ -57,8 +58,8 @@ namespace Recognizer.HoP {
                 // A zero-length segment divides by zero and gives NaN; it is counted as no turn.
                 if (double.IsNaN(angle)) angle = 0;
                 globalAngle += angle;
-                // Angles lie in [0, pi]; with 8 bins each spans pi/8. A value of exactly pi falls
-                // in no bin.
+                // Angles lie in [0, pi]; with 8 bins each spans pi/8. A value of exactly pi goes
+                // to the last bin.
                 AssignToHistogram(angle, Math.PI, 2, binSize);
             }
 
@@ -121,7 +122,7 @@ namespace Recognizer.HoP {
         {
             double step = norm / length;
             for (int i = 0; i < length; ++i)
-                if (value < step * (i + 1))
+                if (value < step * (i + 1) || i == length - 1)
                 {
                     description[offset + i]++;
                     return;
@@ -182,13 +183,13 @@ namespace Recognizer.HoP {
         /// </summary>
         public void ReadXml(XmlReader reader)
         {
-            // Parsing uses the current culture, as does WriteXml, so both sides must share a
-            // decimal separator.
+            // Parsing uses the invariant culture, as does WriteXml, so the comma stays only a
+            // separator.
             string str = reader.ReadString();
             string[] vals = str.Split(elementsSeparator, StringSplitOptions.RemoveEmptyEntries);
             description = new double[vals.Length];
             for (int i = 0; i < vals.Length; ++i)
-                description[i] = double.Parse(vals[i]);
+                description[i] = double.Parse(vals[i], CultureInfo.InvariantCulture);
         }
 
         public void WriteXml(XmlWriter writer)
@@ -196,7 +197,7 @@ namespace Recognizer.HoP {
             string str = "";
             for (int i = 0; i < description.Length; ++i)
             {
-                str += description[i].ToString();
+                str += description[i].ToString(CultureInfo.InvariantCulture);
                 if (i < description.Length - 1)
                     str += elementsSeparator[0];
             }

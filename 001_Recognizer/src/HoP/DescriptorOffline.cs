@@ -76,9 +76,9 @@ namespace Recognizer.HoP
 
         public double Dist2Prob(double distance)
         {
-            // MaxDistance is 10 here, because these raw short features span a wider range than the
-            // normalised histograms.
-            return Math.Abs((Math.Exp(distance / MaxDistance) - 1) / Math.E - 1);
+            // The distance sums the raw short features, so it is taken per feature; MaxDistance is
+            // 10 here, because these features span a wider range than the normalised histograms.
+            return Math.Abs((Math.Exp(distance / description.Length / MaxDistance) - 1) / Math.E - 1);
         }
 
 

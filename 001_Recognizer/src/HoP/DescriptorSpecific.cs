@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 using System.Xml.Serialization;
 using System.Xml.Schema;
@@ -149,7 +150,7 @@ namespace Recognizer.HoP
             description = new double[descStr.Length];
             for (int i = 0; i < descStr.Length; i++)
             {
-                description[i] = Double.Parse(descStr[i]);
+                description[i] = Double.Parse(descStr[i], CultureInfo.InvariantCulture);
             }
         }
 
@@ -158,7 +159,7 @@ namespace Recognizer.HoP
             string desc = "";
             for (int i = 0; i < description.Length; i++)
             {
-                desc += description[i].ToString();
+                desc += description[i].ToString(CultureInfo.InvariantCulture);
 
                 if (i < description.Length - 1)
                 {
@@ -193,9 +194,9 @@ namespace Recognizer.HoP
             Point PBC = P3 - P2;
             Point PAB = P2 - P1;
 
-            // NaN comes from zero-length segments, from repeated points, or from a cosine that
-            // rounds just past ±1. Such cases count as no turn.
-            double angleDif = Math.Acos((PBC.X * PAB.X + PBC.Y * PAB.Y) / (Math.Sqrt(Math.Pow(PBC.X, 2) + Math.Pow(PBC.Y, 2)) * Math.Sqrt(Math.Pow(PAB.X, 2) + Math.Pow(PAB.Y, 2))));
+            // A cosine that rounds just past ±1 is kept within it. NaN comes from zero-length
+            // segments or repeated points, and such cases count as no turn.
+            double angleDif = Math.Acos(Math.Max(-1, Math.Min(1, (PBC.X * PAB.X + PBC.Y * PAB.Y) / (Math.Sqrt(Math.Pow(PBC.X, 2) + Math.Pow(PBC.Y, 2)) * Math.Sqrt(Math.Pow(PAB.X, 2) + Math.Pow(PAB.Y, 2))))));
 
             if (Double.IsNaN(angleDif))
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
@@ -97,8 +98,8 @@ namespace Recognizer.HoP
             // Normalize histogram's output
             for (int i = 0; i < description.Length; i++)
             {
-                // With fewer than two points, total is 0 and every bin becomes NaN.
-                description[i] /= total;
+                // With fewer than two points, total is 0 and every bin stays 0.
+                description[i] /= Math.Max(total, 1);
             }
         }
 
@@ -122,9 +123,8 @@ namespace Recognizer.HoP
             for (int i = 0; i <= bins; i++)
             {
                 // Slot 0 holds values above the bound, and slot i holds values in (max·(1-i/bins),
-                // max·(1-(i-1)/bins)]. A value of 0 or below falls through and is not counted,
-                // though total is still incremented.
-                if (value > maxValue - maxValue / bins * i)
+                // max·(1-(i-1)/bins)]. The last slot also takes a value of 0.
+                if (value > maxValue - maxValue / bins * i || i == bins)
                 {
                     description[i]++;
                     return;
@@ -185,7 +185,7 @@ namespace Recognizer.HoP
             description = new double[descStr.Length];
             for (int i = 0; i < descStr.Length; i++)
             {
-                description[i] = Double.Parse(descStr[i]);
+                description[i] = Double.Parse(descStr[i], CultureInfo.InvariantCulture);
             }
         }
 
@@ -194,7 +194,7 @@ namespace Recognizer.HoP
             string desc = "";
             for (int i = 0; i < description.Length; i++)
             {
-                desc += description[i].ToString();
+                desc += description[i].ToString(CultureInfo.InvariantCulture);
 
                 if (i < description.Length - 1)
                 {

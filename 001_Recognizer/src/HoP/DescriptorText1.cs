@@ -82,11 +82,11 @@ namespace Recognizer.HoP
 
                 int histoIdx = (int)Math.Floor(angle / div);
 
-                // Only an angle of exactly pi reaches index histogramBins, and it is folded into
-                // bin 0, as a full reversal.
+                // Only an angle of exactly pi reaches index histogramBins, and it goes to the last
+                // bin, as a full reversal.
                 if (histoIdx == histogramBins)
                 {
-                    histoIdx = 0;
+                    histoIdx = histogramBins - 1;
                 }
 
                 histogram[histoIdx]++;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Recognizer.HoP;
 using System.Xml.Serialization;
@@ -202,14 +203,14 @@ namespace Recognizer.HoP
 
         public void ReadXml(XmlReader reader)
         {
-            // The values are read as comma-separated numbers in the current culture. A culture
-            // with a comma as decimal separator breaks writing and reading.
+            // The values are read as comma-separated numbers in the invariant culture, as
+            // WriteXml writes them.
             string xmlElements = reader.ReadString();
             string[] elements = xmlElements.Split(elementsSeparator, StringSplitOptions.RemoveEmptyEntries);
             description = new double[elements.Length];
             for (int i = 0; i < elements.Length; i++)
             {
-                description[i] = double.Parse(elements[i]);
+                description[i] = double.Parse(elements[i], CultureInfo.InvariantCulture);
             }
         }
 
@@ -218,7 +219,7 @@ namespace Recognizer.HoP
             string xmlElements = "";
             for (int i = 0; i < description.Length; i++)
             {
-                xmlElements += description[i].ToString();
+                xmlElements += description[i].ToString(CultureInfo.InvariantCulture);
                 if (i < description.Length - 1)
                     xmlElements += elementsSeparator[0];
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
@@ -129,16 +130,16 @@ namespace Recognizer.HoP
                 }
             }
 
-            // With a single point, it and itLines stay 0 and the division yields NaN.
+            // With a single point, it and itLines stay 0 and every bin stays 0.
             for (int j = 0; j < description.Length; j++)
             {
                 if (j < 2 * spaceBins)
                 {
-                    description[j] /= it;
+                    description[j] /= Math.Max(it, 1);
                 }
                 else
                 {
-                    description[j] /= itLines;
+                    description[j] /= Math.Max(itLines, 1);
                 }
             }
         }
@@ -238,14 +239,14 @@ namespace Recognizer.HoP
 
         public void ReadXml(XmlReader reader)
         {
-            // The histogram is stored as a comma-separated list in culture-dependent number
-            // format, and its length is taken from that list.
+            // The histogram is stored as a comma-separated list in invariant number format, and
+            // its length is taken from that list.
             string s = reader.ReadString();
             string[] elements = s.Split(elementsSeparator, StringSplitOptions.RemoveEmptyEntries);
             description = new double[elements.Length];
             for (int i = 0; i < elements.Length; i++)
             {
-                description[i] = double.Parse(elements[i]);
+                description[i] = double.Parse(elements[i], CultureInfo.InvariantCulture);
             }
         }
 
@@ -254,7 +255,7 @@ namespace Recognizer.HoP
             string s = "";
             for (int i = 0; i < description.Length; i++)
             {
-                s += description[i].ToString();
+                s += description[i].ToString(CultureInfo.InvariantCulture);
                 if (i < description.Length - 1)
                 {
                     s += elementsSeparator[0];

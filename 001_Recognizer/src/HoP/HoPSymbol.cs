@@ -171,9 +171,7 @@ namespace Recognizer.HoP
 
         public static HoPSymbol Load(FileInfo fileInfo)
         {
-            // Fails when the name does not contain ".xml" with that exact case, since LastIndexOf
-            // returns -1.
-            string symbolName = fileInfo.Name.Substring(0, fileInfo.Name.LastIndexOf(".xml"));
+            string symbolName = Path.GetFileNameWithoutExtension(fileInfo.Name);
             HoPSymbol symbol = new HoPSymbol(symbolName);
             XmlDocument doc = XmlUtils.ReadXmlDocumentFromFile(fileInfo.FullName);
             symbol.Load(doc);

@@ -241,7 +241,8 @@ namespace Recognizer.HoP
             distance = Double.MaxValue;
             Point cp = new Point();
             int id = -1;
-            for (int i = 0; i < connectionPoints.Length; i++)
+            // Names without a rule have no connection points, and nothing is found.
+            for (int i = 0; connectionPoints != null && i < connectionPoints.Length; i++)
             {
                 double dist = connectionPoints[i].Distance(q);
 

@@ -1294,6 +1294,7 @@ namespace Recognizer.HoP
                     }
                 }
             }
+            mode.Close();
         }
 
         public static void ExportArtificialSymbols_Norm(string dir, string exportFile)

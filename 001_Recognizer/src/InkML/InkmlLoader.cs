@@ -998,12 +998,13 @@ namespace Recognizer.InkML
             }
 
 
-            // Renumbers every stroke so that Id and ManagedId equal its position. The distance
-            // matrix and IsClose depend on that. The Stroke objects are shared with the symbols
-            // built above, so their Ids change too.
+            // Renumbers every non-text stroke so that Id and ManagedId equal its position. The
+            // distance matrix and IsClose depend on that. The Stroke objects are shared with the
+            // symbols built above, so their Ids change too. Text strokes give no negatives.
             Strokes s2 = new Strokes();
             for (int i = 0; i < strokes.Count; i++)
             {               
+                if (text.Contains(i)) continue;
                 Stroke s=strokes[i]; 
                 s.Id = s2.Count;
                 s.ManagedId = s2.Count;

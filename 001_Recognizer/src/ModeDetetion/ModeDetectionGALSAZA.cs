@@ -4,19 +4,24 @@ using System.Collections.Generic;
 namespace Recognizer.ModeDetetion
 {
     /// <summary>
-    /// Initializes the classifier on construction and releases it in the finalizer, so release
-    /// happens only when the GC collects the instance.
+    /// Initializes the classifier on construction and releases it in the finalizer of the last
+    /// live instance, so release happens only when the GC collects that instance.
     /// </summary>
     public class ModeDetectionGALSAZA
 	{
+        // Instances alive; the classifier is shared, so only the last one releases it.
+        private static int instances = 0;
+
         public ModeDetectionGALSAZA(int method, double thresh)
         {
+            System.Threading.Interlocked.Increment(ref instances);
             GalsazaDllCaller.Init(method, thresh);
         }
 
         ~ModeDetectionGALSAZA()
         {
-            GalsazaDllCaller.Done();
+            if (System.Threading.Interlocked.Decrement(ref instances) == 0)
+                GalsazaDllCaller.Done();
         }
 
 		/// <summary>
@@ -43,11 +48,11 @@ namespace Recognizer.ModeDetetion
                 imsize.Add(cont);
             }
 
-            // A single stroke is labelled text without calling the classifier. An empty input
-            // makes labels empty, so this branch throws.
+            // A single stroke is labelled text without calling the classifier; an empty input
+            // gives no labels.
             if (labels.Length > 1)
                 GalsazaDllCaller.Classify(points, imsize, labels);
-            else
+            else if (labels.Length == 1)
                 labels[0] = 1; //Text
 
             if (apply)

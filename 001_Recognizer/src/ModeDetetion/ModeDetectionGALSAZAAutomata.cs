@@ -4,19 +4,24 @@ using System.Collections.Generic;
 namespace Recognizer.ModeDetetion
 {
     /// <summary>
-    /// Automata variant; init and release follow the object's lifetime, the release coming from the
-    /// finalizer.
+    /// Automata variant; init and release follow the objects' lifetime, the release coming from the
+    /// last live instance's finalizer.
     /// </summary>
     public class ModeDetectionGALSAZAAutomata
     {
+        // Instances alive; the classifier is shared, so only the last one releases it.
+        private static int instances = 0;
+
         public ModeDetectionGALSAZAAutomata(int method, double thresh)
         {
+            System.Threading.Interlocked.Increment(ref instances);
             GalsazaDllCaller.InitAutomata(method, thresh);
         }
 
         ~ModeDetectionGALSAZAAutomata()
         {
-            GalsazaDllCaller.DoneAutomata();
+            if (System.Threading.Interlocked.Decrement(ref instances) == 0)
+                GalsazaDllCaller.DoneAutomata();
         }
 
         /// <summary>
@@ -43,10 +48,10 @@ namespace Recognizer.ModeDetetion
                 imsize.Add(cont);
             }
 
-            // A single stroke is labelled text directly; an empty input throws on labels[0].
+            // A single stroke is labelled text directly; an empty input gives no labels.
             if (labels.Length > 1)
                 GalsazaDllCaller.ClassifyAutomata(points, imsize, labels);
-            else
+            else if (labels.Length == 1)
                 labels[0] = 1; //Text
 
             if (apply)

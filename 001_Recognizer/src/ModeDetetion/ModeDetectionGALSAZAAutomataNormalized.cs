@@ -6,18 +6,24 @@ using System.Linq;
 namespace Recognizer.ModeDetetion
 {
     /// <summary>
-    /// Normalized automata classifier, initialized here and released in the finalizer.
+    /// Normalized automata classifier, initialized here and released in the finalizer of the last
+    /// live instance.
     /// </summary>
     public class ModeDetectionGALSAZAAutomataNormalized
     {
+        // Instances alive; the classifier is shared, so only the last one releases it.
+        private static int instances = 0;
+
         public ModeDetectionGALSAZAAutomataNormalized(double thresh)
         {
+            System.Threading.Interlocked.Increment(ref instances);
             GalsazaDllCaller.InitAutomataNormalized(thresh);
         }
 
         ~ModeDetectionGALSAZAAutomataNormalized()
         {
-            GalsazaDllCaller.DoneAutomataNormalized();
+            if (System.Threading.Interlocked.Decrement(ref instances) == 0)
+                GalsazaDllCaller.DoneAutomataNormalized();
         }
 
         /// <summary>
@@ -50,10 +56,11 @@ namespace Recognizer.ModeDetetion
                 prev = strokes[i].Last();
             }
 
-            // A lone stroke is labelled text without classification; an empty input throws here.
+            // A lone stroke is labelled text without classification; an empty input gives no
+            // labels.
             if (labels.Length > 1)
                 GalsazaDllCaller.ClassifyAutomataNormalized(points, imsize, distances, labels);
-            else
+            else if (labels.Length == 1)
                 labels[0] = 1; //Text
 
             if (apply)

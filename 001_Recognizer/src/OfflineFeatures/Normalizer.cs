@@ -116,10 +116,11 @@ namespace Recognizer.OfflineFeatures
 				ay[i]=new double[4];
 
 				tmp=GetCentroid(proxj[i],dx,out x_c);
-				GetCentroid(proyj[i],dy,out y_c);
+				// The weighted x and y projections have different totals.
+				double tmpY=GetCentroid(proyj[i],dy,out y_c);
 
 				GetBiMoment(proxj[i],dx,ref x_c,out d0,out d1,tmp);
-				GetBiMoment(proyj[i],dy,ref y_c,out d01,out d02,tmp);	
+				GetBiMoment(proyj[i],dy,ref y_c,out d01,out d02,tmpY);	
 
 				GetQuadFunction(d0,x_c,d1,ax[i]);
 				GetQuadFunction(d01,y_c,d02,ay[i]);

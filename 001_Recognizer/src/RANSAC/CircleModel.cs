@@ -50,9 +50,9 @@ namespace Recognizer.RANSAC
 
             Point dif1 = p2-p1;
             Point dif2 = p3-p2;
-            // Rejects only when the dot product of the two step vectors is exactly 1, e.g. steps
-            // (1,0) and (1,0); other collinear triples reach the division with a zero minor.
-            double det = Math.Abs(1-(dif1.X*dif2.X + dif1.Y*dif2.Y));
+            // Rejects collinear triples, whose two step vectors have a zero cross product: no
+            // circle passes through them.
+            double det = Math.Abs(dif1.X*dif2.Y - dif1.Y*dif2.X);
             if(det < double.Epsilon)
                 return null;
     

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using InkML;
 using Recognizer;
@@ -57,7 +58,7 @@ namespace Recognizer.StrokesClassification
                 {
                     result.AddRange(new double[outputsize]);
                     result.AddRange(temp[i]);
-                    result.AddRange(temp[i+1]);
+                    result.AddRange(strokes.Count > 1 ? temp[i+1].ToArray() : new double[outputsize]);
                 }
                 else
                     if(i==strokes.Count-1)
@@ -93,9 +94,7 @@ namespace Recognizer.StrokesClassification
                 string output = "";
                 for (int j = 0; j < sample.Length; j++)
                 {
-                    // ToString follows the current culture, so the decimal separator in the text
-                    // depends on the machine's settings.
-                    output += sample[j].ToString();
+                    output += sample[j].ToString(CultureInfo.InvariantCulture);
                     if (j != sample.Length - 1)
                         output += ", ";
                 }
@@ -186,7 +185,7 @@ namespace Recognizer.StrokesClassification
                         bridge = (bridge - meanbridge)/varbridge;
                         ind = (ind - meanind)/varind;
 
-                        line += sin.ToString() + "," + cos.ToString() + "," + distance.ToString() + "," + bridge.ToString() + "," + ind.ToString() + ";";
+                        line += sin.ToString(CultureInfo.InvariantCulture) + "," + cos.ToString(CultureInfo.InvariantCulture) + "," + distance.ToString(CultureInfo.InvariantCulture) + "," + bridge.ToString(CultureInfo.InvariantCulture) + "," + ind.ToString(CultureInfo.InvariantCulture) + ";";
                         
                         
                         if (j == strokes[i].Length - 1)//ak stroke konci -> znacka na koniec pridam pripadny label
@@ -551,8 +550,8 @@ namespace Recognizer.StrokesClassification
                     var molminy = (li13[i][j] - mdists2y) / varcand2y;
                     var molminstr = (li14[i][j] - mdiststrs2) / varstrs2;
                     
-                    line += sin.ToString() + "," + cos.ToString() + "," + distance.ToString() + "," + bridge.ToString() + "," + ind.ToString() + "," + minx.ToString() + "," + miny.ToString() + "," + minstr.ToString() + ","
-                                + mminx.ToString() + "," + mminy.ToString() + "," + mminstr.ToString() + "," + molminx.ToString() + "," + molminy.ToString() + "," + molminstr.ToString() + ";"; 
+                    line += sin.ToString(CultureInfo.InvariantCulture) + "," + cos.ToString(CultureInfo.InvariantCulture) + "," + distance.ToString(CultureInfo.InvariantCulture) + "," + bridge.ToString(CultureInfo.InvariantCulture) + "," + ind.ToString(CultureInfo.InvariantCulture) + "," + minx.ToString(CultureInfo.InvariantCulture) + "," + miny.ToString(CultureInfo.InvariantCulture) + "," + minstr.ToString(CultureInfo.InvariantCulture) + ","
+                                + mminx.ToString(CultureInfo.InvariantCulture) + "," + mminy.ToString(CultureInfo.InvariantCulture) + "," + mminstr.ToString(CultureInfo.InvariantCulture) + "," + molminx.ToString(CultureInfo.InvariantCulture) + "," + molminy.ToString(CultureInfo.InvariantCulture) + "," + molminstr.ToString(CultureInfo.InvariantCulture) + ";"; 
 
                 }
                 line += "|" + strokes[i].mode.ToString();
@@ -729,7 +728,7 @@ namespace Recognizer.StrokesClassification
                     var pointy2 = (li4[i][j] - myy) / vyy;
                     // Each point contributes four values: x and y in X order, then x and y in Y
                     // order.
-                    line += pointx.ToString() + "," + pointy.ToString() + "," + pointx2.ToString() + "," + pointy2.ToString() + ";";
+                    line += pointx.ToString(CultureInfo.InvariantCulture) + "," + pointy.ToString(CultureInfo.InvariantCulture) + "," + pointx2.ToString(CultureInfo.InvariantCulture) + "," + pointy2.ToString(CultureInfo.InvariantCulture) + ";";
                     
                     
 
@@ -1015,7 +1014,7 @@ namespace Recognizer.StrokesClassification
                     bridge = (li4[i][j] - bridg) / varibridg;
                     ind = (li5[i][j] - indnd) / variind;
 
-                    output_signal += sin.ToString() + "," + cos.ToString() + "," + distance.ToString() + "," + bridge.ToString() + "," + ind.ToString() + ";";
+                    output_signal += sin.ToString(CultureInfo.InvariantCulture) + "," + cos.ToString(CultureInfo.InvariantCulture) + "," + distance.ToString(CultureInfo.InvariantCulture) + "," + bridge.ToString(CultureInfo.InvariantCulture) + "," + ind.ToString(CultureInfo.InvariantCulture) + ";";
 
                 }
                 output_signal += "|" + SymbolNameToId(symbols[i].Name);

@@ -156,13 +156,14 @@ namespace Recognizer.TextRecognizer
         {
             Microsoft.Ink.RecognitionStatus resultStatus;
             Recognizers recognizers = null;
+            RecognizerContext context = null;
             try
             {
                 recognizers = new Recognizers();
                 // 1033 is the US English locale ID, so the default recognizer for that language is
                 // requested.
                 Microsoft.Ink.Recognizer recognizer = recognizers.GetDefaultRecognizer(1033);
-                RecognizerContext context = recognizer.CreateRecognizerContext();
+                context = recognizer.CreateRecognizerContext();
                 context.Strokes = strokes;
 
                 Microsoft.Ink.RecognitionResult recoResult = context.Recognize(out resultStatus);
@@ -199,6 +200,14 @@ namespace Recognizer.TextRecognizer
                 // tell it apart from recognized text by the string alone.
                 confidence = 0;
                 return "Recognizer error!";
+            }
+            finally
+            {
+                // The recognizers and the context hold native recognizer resources.
+                if (context != null)
+                    context.Dispose();
+                if (recognizers != null)
+                    recognizers.Dispose();
             }
         }
 
