@@ -24,7 +24,7 @@ namespace Recognizer
         private RectangleF bounds;
 
         private List<LineSegment> lineSegments;
-        private bool areLineSegemntsSet;
+        private bool areLineSegmentsSet;
         public string name ="";
         public Stroke this[int i]
         {
@@ -62,10 +62,10 @@ namespace Recognizer
         {
             get
             {
-                if (!areLineSegemntsSet)
+                if (!areLineSegmentsSet)
                 {
                     lineSegments = GetLineSegments();
-                    areLineSegemntsSet = true;
+                    areLineSegmentsSet = true;
                 }
                 return lineSegments;
             }
@@ -597,7 +597,7 @@ namespace Recognizer
         public void InvalidateFeatures()
         {
             isBoundsSet = false;
-            areLineSegemntsSet = false;
+            areLineSegmentsSet = false;
         }
 
         private RectangleF GetBounds()

@@ -2290,7 +2290,7 @@ namespace Recognizer.HoP
             List<SymbolInstance> instances = database.SymbolInstances;
 
             List<string> descriptions = new List<string>();
-            int righthBestFirst = 0;
+            int rightBestFirst = 0;
             int rightOccurenceN = 0;
             int rightInFive = 0;
             int RIGHT_AMONG_FIVE = 5;
@@ -2315,7 +2315,7 @@ namespace Recognizer.HoP
                 // instance.
                 if (dists[0].symbol.Name.CompareTo(inst.Name) == 0)
                 {
-                    righthBestFirst++;
+                    rightBestFirst++;
                 }
 
                 int di = 0;
@@ -2365,7 +2365,7 @@ namespace Recognizer.HoP
 
             // Each rate is a count divided by the number of tested instances. An empty test
             // database gives NaN.
-            string text = "Results of database testing: \n\n Correct answer on the first place: " + ((double)righthBestFirst / (double)instances.Count).ToString("0.000") + "\n Correct answer when occurances" + MAX_REGARD_OCCURENCES + " counted: " + ((double)rightOccurenceN / (double)instances.Count).ToString("0.000") + "\n Correct answer among " + RIGHT_AMONG_FIVE + " best matches: " + ((double)rightInFive / (double)instances.Count).ToString("0.000");
+            string text = "Results of database testing: \n\n Correct answer on the first place: " + ((double)rightBestFirst / (double)instances.Count).ToString("0.000") + "\n Correct answer when occurances" + MAX_REGARD_OCCURENCES + " counted: " + ((double)rightOccurenceN / (double)instances.Count).ToString("0.000") + "\n Correct answer among " + RIGHT_AMONG_FIVE + " best matches: " + ((double)rightInFive / (double)instances.Count).ToString("0.000");
             Utils.Prepend<string>(descriptions, text);
             return descriptions;
         }

@@ -149,10 +149,10 @@ namespace Recognizer.OfflineFeatures
 			}
 			// Getting Bounding box
 			pattern.SetPatternBounding();
-			Pattern.BoundingBox boudingBox=pattern.Bounding;
+			Pattern.BoundingBox boundingBox=pattern.Bounding;
 			
-			int tmpInt=(int)(boudingBox.right-boudingBox.left+1);
-			int tmpInt2=(int)(boudingBox.bottom-boudingBox.top+1);
+			int tmpInt=(int)(boundingBox.right-boundingBox.left+1);
+			int tmpInt2=(int)(boundingBox.bottom-boundingBox.top+1);
 			int maxSide=Math.Max(tmpInt,tmpInt2);
 			
 			// A pattern no more than half the box size is scaled as if it were 3*boxSize, so small
@@ -180,8 +180,8 @@ namespace Recognizer.OfflineFeatures
 					#region Store Stroke Normalized Values to Pattern
 					// store normalized stroke within the surface
 					Point pt=pattern.Strokes[i][j];
-					pt.X=(int)((pt.X-boudingBox.left)*scaleFactor+shiftX);
-					pt.Y=(int)((pt.Y-boudingBox.top)*scaleFactor+shiftY);
+					pt.X=(int)((pt.X-boundingBox.left)*scaleFactor+shiftX);
+					pt.Y=(int)((pt.Y-boundingBox.top)*scaleFactor+shiftY);
 					pattern.Strokes[i][j]=pt;
 					#endregion Store Stroke Normalized Values to Pattern
 				}

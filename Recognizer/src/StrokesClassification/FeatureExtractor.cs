@@ -271,27 +271,26 @@ namespace Recognizer.StrokesClassification
         /// </summary>
         public static double GetAngle(Point p1, Point p2)
         {
-            double num = p2.X - p1.X;
-            double num2 = p2.Y - p1.Y;
-            if ((num == 0.0) && (num2 == 0.0)) return -1;
-            if ((num == 0.0) && (num2 > 0.0)) return 1.5707963267948966;
-            if ((num == 0.0) && (num2 < 0.0)) return 4.71238898038469;
+            double dx = p2.X - p1.X;
+            double dy = p2.Y - p1.Y;
+            if ((dx == 0.0) && (dy == 0.0)) return -1;
+            if ((dx == 0.0) && (dy > 0.0)) return Math.PI / 2;
+            if ((dx == 0.0) && (dy < 0.0)) return 3 * Math.PI / 2;
 
-            if ((num > 0.0) && (num2 >= 0.0)) return Math.Atan(num2 / num);
-            if ((num > 0.0) && (num2 < 0.0)) return 6.283185307179586 + Math.Atan(num2 / num);
-            if ((num < 0.0) && (num2 >= 0.0)) return 3.141592653589793 + Math.Atan(num2 / num);
+            if ((dx > 0.0) && (dy >= 0.0)) return Math.Atan(dy / dx);
+            if ((dx > 0.0) && (dy < 0.0)) return 2 * Math.PI + Math.Atan(dy / dx);
+            if ((dx < 0.0) && (dy >= 0.0)) return Math.PI + Math.Atan(dy / dx);
             // In the third quadrant Atan is positive, and adding π puts the result in (π, 3π/2).
-            if ((num < 0.0) && (num2 < 0.0)) return 3.141592653589793 + Math.Atan(num2 / num);
+            if ((dx < 0.0) && (dy < 0.0)) return Math.PI + Math.Atan(dy / dx);
 
             return -1;
         }
 
         public static double GetDistance(Point p1, Point p2)
         {
-            double num = p1.X - p2.X;
-            double num2 = p1.Y - p2.Y;
-            double num3 = (num * num) + (num2 * num2);
-            return Math.Sqrt(num3);
+            double dx = p1.X - p2.X;
+            double dy = p1.Y - p2.Y;
+            return Math.Sqrt((dx * dx) + (dy * dy));
         }
 
         public static double GetPolygonArea(List<Point> points)
@@ -300,13 +299,13 @@ namespace Recognizer.StrokesClassification
             if (points.Count == 1) return 1.0;
             if (points.Count == 2) return GetDistance(points[0], points[1]) + 1;
 
-            double num = 0.0;
+            double sum = 0.0;
             for (int i = 0; i < points.Count - 1; i++)
             {
-                num += (points[i].X * points[i + 1].Y) - (points[i + 1].X * points[i].Y);
+                sum += (points[i].X * points[i + 1].Y) - (points[i + 1].X * points[i].Y);
             }
-            num += (points[points.Count - 1].X * points[0].Y) - (points[0].X * points[points.Count - 1].Y);
-            return Math.Abs(num) / 2.0;
+            sum += (points[points.Count - 1].X * points[0].Y) - (points[0].X * points[points.Count - 1].Y);
+            return Math.Abs(sum) / 2.0;
         }
         #endregion
 

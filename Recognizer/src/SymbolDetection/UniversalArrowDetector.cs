@@ -155,14 +155,14 @@ namespace Recognizer.SymbolDetection
                         SymbolInstance symbolTemp = new SymbolInstance(arrow.Strokes);
                         SymbolInstance symbolSource, symbolTarget;
                         Point pointSource, pointTarget;
-                        int sorceCpt, targetCpt;
+                        int sourceCpt, targetCpt;
                         if (dirCorrect)
                         {
                             symbolSource = symbol1;
                             symbolTarget = symbol2;
                             pointSource = arrowInstance.fromS;
                             pointTarget = arrowInstance.toS;
-                            sorceCpt = cpt1;
+                            sourceCpt = cpt1;
                             targetCpt = cpt2;
                         }
                         else
@@ -171,7 +171,7 @@ namespace Recognizer.SymbolDetection
                             symbolTarget = symbol1;
                             pointSource = arrowInstance.toS;
                             pointTarget = arrowInstance.fromS;
-                            sorceCpt = cpt2;
+                            sourceCpt = cpt2;
                             targetCpt = cpt1;
                         }
 
@@ -201,7 +201,7 @@ namespace Recognizer.SymbolDetection
                         symbolTemp.toSymbol = symbolTarget;
                         symbolTemp.fPoint = pointSource;
                         symbolTemp.tPoint = pointTarget;
-                        symbolTemp.s1cpt = sorceCpt;
+                        symbolTemp.s1cpt = sourceCpt;
                         symbolTemp.s2cpt = targetCpt;
                         detectedArrows.Add(symbolTemp);
                     }
@@ -487,7 +487,7 @@ namespace Recognizer.SymbolDetection
                 SymbolInstance symbol;
                 SymbolInstance symbolSource, symbolTarget;
                 Point pointSource, pointTarget;
-                int sorceCpt, targetCpt;
+                int sourceCpt, targetCpt;
 
                 double headConfidence;
                 double headDist;
@@ -531,7 +531,7 @@ namespace Recognizer.SymbolDetection
                         symbolTarget = symbol2;
                         pointSource = detectedArrows[i].fromS;
                         pointTarget = detectedArrows[i].toS;
-                        sorceCpt = detectedArrows[i].cpt1;
+                        sourceCpt = detectedArrows[i].cpt1;
                         targetCpt = detectedArrows[i].cpt2;
                     }
                     else
@@ -551,7 +551,7 @@ namespace Recognizer.SymbolDetection
                         symbolTarget = symbol1;
                         pointSource = detectedArrows[i].toS;
                         pointTarget = detectedArrows[i].fromS;
-                        sorceCpt = detectedArrows[i].cpt2;
+                        sourceCpt = detectedArrows[i].cpt2;
                         targetCpt = detectedArrows[i].cpt1;
 
 
@@ -578,7 +578,7 @@ namespace Recognizer.SymbolDetection
                         symbolTarget = symbol2;
                         pointSource = detectedArrows[i].fromS;
                         pointTarget = detectedArrows[i].toS;
-                        sorceCpt = detectedArrows[i].cpt1;
+                        sourceCpt = detectedArrows[i].cpt1;
                         targetCpt = detectedArrows[i].cpt2;
                     }
                     else
@@ -596,7 +596,7 @@ namespace Recognizer.SymbolDetection
                         symbolTarget = symbol1;
                         pointSource = detectedArrows[i].toS;
                         pointTarget = detectedArrows[i].fromS;
-                        sorceCpt = detectedArrows[i].cpt2;
+                        sourceCpt = detectedArrows[i].cpt2;
                         targetCpt = detectedArrows[i].cpt1;
                     }
                 }
@@ -626,7 +626,7 @@ namespace Recognizer.SymbolDetection
                     symbol.toSymbol = symbolTarget;
                     symbol.fPoint = pointSource;
                     symbol.tPoint = pointTarget;
-                    symbol.s1cpt = sorceCpt;
+                    symbol.s1cpt = sourceCpt;
                     symbol.s2cpt = targetCpt;
                     foundArrows.Add(symbol);
                 }
