@@ -1983,8 +1983,8 @@ namespace Recognizer
 
             RelationDetector3 relDetector = new RelationDetector3(diagram.medianDiagonalShapes, diagram.medianDiagonalText, 0.35, 1.0);
             List<IRelation> rels = relDetector.FindRelations(diagram.Symbols);
-            // Relations of type 7 are dropped before they reach the solver.
-            rels.RemoveAll(item => item.Type == 7);
+            // Relations of type NONE are dropped before they reach the solver.
+            rels.RemoveAll(item => item.Type == (int)Alphabet.Relation.NONE);
             diagram.Relations = rels;
         }
 

@@ -738,7 +738,7 @@ namespace Recognizer.HoP
 		{
 			get
 			{
-				return 9;
+				return SymbolsDatabase.DESCRIPTOR_ARROWS;
 			}
 		}
 

@@ -85,7 +85,7 @@ namespace Recognizer.HoP
 
         public int Type
         {
-            get { return 5; }
+            get { return SymbolsDatabase.DESCRIPTOR_COMPOSED; }
         }
 
         public XmlSchema GetSchema()

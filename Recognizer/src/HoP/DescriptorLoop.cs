@@ -116,7 +116,7 @@ namespace Recognizer.HoP {
         }
         public double MaxDistance { get { return 4; } }
 
-        public int Type { get { return 11; } }
+        public int Type { get { return SymbolsDatabase.DESCRIPTOR_LOOP; } }
 
         private void AssignToHistogram(double value, double norm, int offset, int length)
         {

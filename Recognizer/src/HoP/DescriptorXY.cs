@@ -192,7 +192,7 @@ namespace Recognizer.HoP
             return Math.Abs((Math.Exp(distance / MaxDistance) - 1) / Math.E - 1);
         }
 
-        public int Type { get { return 0; } }
+        public int Type { get { return (int)DescriptorType.XY; } }
 
         #region IXmlSerializable Members
 

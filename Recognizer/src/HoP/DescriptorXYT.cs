@@ -227,7 +227,7 @@ namespace Recognizer.HoP
             return Math.Abs(((Math.Exp(distance / MaxDistance) - 1) / Math.E) - 1);
         }
 
-        public int Type { get { return 2; } }
+        public int Type { get { return (int)DescriptorType.XYT; } }
 
         #region IXmlSerializable Members
 

@@ -254,27 +254,27 @@ namespace Recognizer.HoP
                 }
             }
 
-            // The index of the nearest connection point maps to a structural point code. Index 0
-            // gives 6 for arrows and 4 otherwise, 1 gives 7 or 3, 2 gives 5 and 3 gives 2. Any
-            // other index gives 1, such as an arrow's fifth point, or -1 when there are no points.
+            // The index of the nearest connection point maps to a structural point code. Any
+            // other index gives the centre, such as an arrow's fifth point, or -1 when there are
+            // no points.
             switch (id)
             {
                 case 0:
-                    if (Name.CompareTo("arrow") == 0) cpt = 6;
-                    else cpt = 4;
+                    if (Name.CompareTo("arrow") == 0) cpt = DiagramEntities.ConnectionPoint.CONNECTION_TYPE_ARROW_FROM;
+                    else cpt = DiagramEntities.ConnectionPoint.CONNECTION_TYPE_TOP;
                     break;
                 case 1:
-                    if (Name.CompareTo("arrow") == 0) cpt = 7;
-                    else cpt = 3;
+                    if (Name.CompareTo("arrow") == 0) cpt = DiagramEntities.ConnectionPoint.CONNECTION_TYPE_ARROW_TO;
+                    else cpt = DiagramEntities.ConnectionPoint.CONNECTION_TYPE_RIGHT;
                     break;
                 case 2:
-                    cpt = 5;
+                    cpt = DiagramEntities.ConnectionPoint.CONNECTION_TYPE_BOTTOM;
                     break;
                 case 3:
-                    cpt = 2;
+                    cpt = DiagramEntities.ConnectionPoint.CONNECTION_TYPE_LEFT;
                     break;
                 default:
-                    cpt = 1;
+                    cpt = DiagramEntities.ConnectionPoint.CONNECTION_TYPE_CENTER;
                     break;
             }
 

@@ -639,8 +639,8 @@ namespace Recognizer.InkML
                     int rel = -1;
                     switch (type)
                     {
-                        case ("arrow_in"): rel = 1; cpType = 7; s1.toSymbol = s2; break;
-                        case ("arrow_out"): rel = 1; cpType = 6; s1.fromSymbol = s2; break;
+                        case ("arrow_in"): rel = 1; cpType = ConnectionPoint.CONNECTION_TYPE_ARROW_TO; s1.toSymbol = s2; break;
+                        case ("arrow_out"): rel = 1; cpType = ConnectionPoint.CONNECTION_TYPE_ARROW_FROM; s1.fromSymbol = s2; break;
                         case ("text_inside"): rel = 3; s1.toSymbol = s2; break;
                         case ("arrow_label"): rel = 2; s1.toSymbol = s2; break;
                         // Unknown binary types keep rel and cpType at -1 but are still added.
