@@ -856,7 +856,7 @@ namespace Recognizer
                 }
                 else
                 {
-                    if (strokes[i].mode == (float)0)
+                    if (strokes[i].mode == 0)
                         textStrokes.AddStroke(strokes[i]);
                 }
             }

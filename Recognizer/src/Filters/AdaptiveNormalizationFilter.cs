@@ -31,8 +31,8 @@ namespace Recognizer.Filters
             RectangleF originalBounds = FeaturesExtraction.BoundingRect(points);
             // Clamping to 1 avoids dividing by zero for a zero-width or zero-height point set.
             // Such an axis then maps onto the rectangle's origin.
-            double xScale = Math.Max(1, (float)originalBounds.Width);
-            double yScale = Math.Max(1, (float)originalBounds.Height);
+            double xScale = Math.Max(1, originalBounds.Width);
+            double yScale = Math.Max(1, originalBounds.Height);
             int adaptedX, adaptedY;
             foreach (Point p in points)
             {

@@ -155,8 +155,8 @@ namespace Recognizer.Filters
         {
             // Divides by the destination size, so a zero width or height here, which the
             // constructor does not replace, gives infinity or NaN.
-            double deltaX = ((double)point.X - normalized.X) / normalized.Width;
-            double deltaY = ((double)point.Y - normalized.Y) / normalized.Height;
+            double deltaX = (point.X - normalized.X) / normalized.Width;
+            double deltaY = (point.Y - normalized.Y) / normalized.Height;
 
             return new Point(
                 deltaX * original.Width + original.X,

@@ -59,9 +59,8 @@ namespace Recognizer.Filters
                 double[] curvature = FeaturesExtraction.Curvatures(points, false);
                 double negCurvature = 0;
                 double posCurvature = 0;
-                foreach (double i in curvature)
+                foreach (double v in curvature)
                 {
-                    double v = (double)i;
                     if (v >= 0)
                     {
                         posCurvature += v;//clockwise curvature

@@ -47,10 +47,10 @@ namespace Recognizer.OfflineFeatures
 
             for (i = 0; i < wn; i++)
             {
-                temp = (double)(i + 0.5) * (double)(i + 0.5);
+                temp = (i + 0.5) * (i + 0.5);
                 // Offsets are measured from cell centres (i + 0.5), so the two cells either side
                 // of a sample centre get the same weight.
-                cdst[i] = (double)Math.Exp(-(temp / myFilterSize));
+                cdst[i] = Math.Exp(-(temp / myFilterSize));
             }
 
             filter = new double[100 + 10][];

@@ -355,7 +355,7 @@ namespace Recognizer.StrokesClassification
             {
                 abc[0] = (ptMin1.Y - ptMin2.Y) / (ptMin1.X - ptMin2.X);
                 abc[1] = -1;
-                abc[2] = (double)ptMin1.Y - abc[0] * ptMin1.X;
+                abc[2] = ptMin1.Y - abc[0] * ptMin1.X;
             }
             else
             {
