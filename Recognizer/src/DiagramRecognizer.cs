@@ -1095,9 +1095,7 @@ namespace Recognizer
             double ratio = dist / thresh;
             double k = -Math.Log(0.5) / 0.35;
 
-            double conf = Math.Exp(-k * ratio);
-
-            return conf;
+            return Math.Exp(-k * ratio);
         }
 
         /// <summary>
@@ -1108,9 +1106,7 @@ namespace Recognizer
         {
             double k = -Math.Log(0.5) / thresh;
 
-            double conf = Math.Exp(-k * dist);
-
-            return conf;
+            return Math.Exp(-k * dist);
         }
 
         /// <summary>

@@ -38,8 +38,7 @@ namespace Recognizer
         {
             XmlRootAttribute rootAttribute = GetRootAttribute<T>();
             XmlSerializer serializer = new XmlSerializer(typeof(T[]), rootAttribute);
-            T[] serializedData = (T[])serializer.Deserialize(stream);
-            return serializedData;
+            return (T[])serializer.Deserialize(stream);
         }
 
         public static IList<T> XmlDeserialize<T>(string filePath)
@@ -55,8 +54,7 @@ namespace Recognizer
 
         private static XmlRootAttribute GetRootAttribute<T>()
         {
-            XmlRootAttribute rootAttribute = new XmlRootAttribute(typeof(T).Name + "List");
-            return rootAttribute;
+            return new XmlRootAttribute(typeof(T).Name + "List");
         }
     }
 }

@@ -102,8 +102,7 @@ namespace Recognizer.DiagramEntities
 
         public override string ToString()
         {
-            string description = "CP (" + TypeName + ")";
-            return description;
+            return "CP (" + TypeName + ")";
         }
     }
 }

@@ -189,8 +189,7 @@ namespace Recognizer.DiagramEntities
                 // is the unsigned angle of AB in [0, pi], and A equal to B gives NaN.
                 Point k = new Point((int)Math.Max(Math.Abs(B.X - A.X),10), 0);
                 Point l = B - A;
-                double angle = Math.Acos((l.X * k.X + l.Y * k.Y) / (Math.Sqrt(Math.Pow(l.X, 2) + Math.Pow(l.Y, 2)) * Math.Sqrt(Math.Pow(k.X, 2) + Math.Pow(k.Y, 2))));
-                return angle;
+                return Math.Acos((l.X * k.X + l.Y * k.Y) / (Math.Sqrt(Math.Pow(l.X, 2) + Math.Pow(l.Y, 2)) * Math.Sqrt(Math.Pow(k.X, 2) + Math.Pow(k.Y, 2))));
             }
         }
 

@@ -80,7 +80,6 @@ namespace Recognizer.DiagramEntities
 
         private IRelation FindRelation(SymbolInstance A, SymbolInstance B)
         {
-            IRelation r = null;
             // Arrows, labels and text take no overlay relation, and their neighbouring pairs end
             // up as NONE.
             if (A.Name.CompareTo("arrow")==0 || B.Name.CompareTo("arrow")==0 ||
@@ -91,10 +90,7 @@ namespace Recognizer.DiagramEntities
             }
 
 
-            r = FindOverlayRelation(A, B);
-
-
-            return r;
+            return FindOverlayRelation(A, B);
         }
 
 

@@ -102,8 +102,7 @@ namespace Recognizer.DiagramEntities
         public override string ToString()
         {
             // Prints as source[connection] -> arrow -> target[connection].
-            string text = "Relation [" + TypeName + "] (" + Confidence.ToString("0.000") + "; " + A.ToString() + "[" + ConnectionPoint.GetTypeName(CA) + "] -> " + Arrow.ToString() + " -> " + B.ToString() + "[" + ConnectionPoint.GetTypeName(CB) + "])";
-            return text;
+            return "Relation [" + TypeName + "] (" + Confidence.ToString("0.000") + "; " + A.ToString() + "[" + ConnectionPoint.GetTypeName(CA) + "] -> " + Arrow.ToString() + " -> " + B.ToString() + "[" + ConnectionPoint.GetTypeName(CB) + "])";
         }
     }
 }

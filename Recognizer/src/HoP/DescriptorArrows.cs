@@ -557,9 +557,7 @@ namespace Recognizer.HoP
             // Example: 0.8 * 0.5 * 0.5 = 0.2 with 2 head strokes gives sqrt(0.2) ≈ 0.447.
             double confidence = arrow.bbRatio * arrow.distanceRatio * arrow.angleRatio;
 
-            confidence = Math.Pow(confidence, 1.0 / arrow.headStrokes.Count);
-
-            return confidence;
+            return Math.Pow(confidence, 1.0 / arrow.headStrokes.Count);
         }
 
         private Arrow AssembleArrow2(Strokes strokes, List<int> headStrokesInd)
@@ -579,8 +577,7 @@ namespace Recognizer.HoP
                 return new Arrow();
 
             // Only the split is stored here; the scoring is done later by GetConfidence2.
-            Arrow ar = new Arrow(headStrokes, shaftStrokes, 0.0, 0.0, 0.0, 0.0);
-            return ar;
+            return new Arrow(headStrokes, shaftStrokes, 0.0, 0.0, 0.0, 0.0);
         }
 
         private Arrow AssembleArrow(Strokes strokes, List<int> headStrokesInd)
@@ -653,8 +650,7 @@ namespace Recognizer.HoP
             // zero or a negative count.
             angleRatio /= headPoints.Count - 2;
 
-            Arrow ar = new Arrow(headStrokes, shaftStrokes, aspectRatio, massRatio, distanceRatio, angleRatio);
-            return ar;
+            return new Arrow(headStrokes, shaftStrokes, aspectRatio, massRatio, distanceRatio, angleRatio);
         }
 
         private void ComputeDescription(Arrow arrow)

@@ -486,8 +486,7 @@ namespace Recognizer.HoP
             Point bottom = new Point(Utils.CenterX(box), box.Bottom);
             Point left = new Point(box.Left, Utils.CenterY(box));
 
-            Point[] cp = new Point[4] { top, right, bottom, left };
-            return cp;
+            return new Point[4] { top, right, bottom, left };
         }
 
         /// <summary>

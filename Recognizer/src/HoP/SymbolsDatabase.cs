@@ -2099,9 +2099,7 @@ namespace Recognizer.HoP
             DistanceBasedKmeans<ModeDetectionFeatures.SymbolSequence> kMeans = new DistanceBasedKmeans<ModeDetectionFeatures.SymbolSequence>(
                                                                         new DTWDistance(distances), k);
 
-            List<IEnumerable<ModeDetectionFeatures.SymbolSequence>> clusters = kMeans.Cluster(symbols).ToList();
-
-            return clusters;
+            return kMeans.Cluster(symbols).ToList();
         }
 
         private static void AppendSequenceClustered(List<IEnumerable<ModeDetectionFeatures.SymbolSequence>> clusters, string className, FileInfo output)
@@ -2275,9 +2273,7 @@ namespace Recognizer.HoP
             }
 
             // Truncates to at most countFinal classes. The order set by the sort above is kept.
-            set = set.GetRange(0, Math.Min(set.Count, countFinal));
-
-            return set;
+            return set.GetRange(0, Math.Min(set.Count, countFinal));
         }
 
         public List<string> EvaluateDatabase(SymbolsDatabase database)

@@ -780,9 +780,7 @@ namespace Recognizer.OfflineFeatures
 				}
 			}
 
-			double result=(a[0]*x+a[1])*x+a[2];
-
-			return result;
+			return (a[0]*x+a[1])*x+a[2];
 		}
 		#endregion svm
 		

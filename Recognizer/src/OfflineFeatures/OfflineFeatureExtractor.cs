@@ -83,9 +83,7 @@ namespace Recognizer.OfflineFeatures
             short[] normalizedFeatures = normalizer.Normalize(pattern, normalizedSize);
             short[] extractedFeatures = FeatureExtraction(pattern);
 
-            short[] concat = normalizedFeatures.Concat(extractedFeatures).ToArray();
-
-            return concat;
+            return normalizedFeatures.Concat(extractedFeatures).ToArray();
         }
 
 
@@ -137,8 +135,7 @@ namespace Recognizer.OfflineFeatures
                 }
             }
 
-            short[] OUT = SpatialFtr(mat, normalizedSize, normalizedSize, divCount);
-            return OUT;
+            return SpatialFtr(mat, normalizedSize, normalizedSize, divCount);
         }
 
 

@@ -76,9 +76,8 @@ namespace Recognizer.RANSAC
         private double Det(double[,] m, int[] c)
         {
             // Expansion of the 3x3 determinant by the rule of Sarrus over the chosen columns.
-            double det = m[0, c[0]]*m[1, c[1]]*m[2, c[2]] + m[0, c[1]]*m[1, c[2]]*m[2, c[0]] + m[0, c[2]]*m[1, c[0]]*m[2, c[1]] -
+            return m[0, c[0]]*m[1, c[1]]*m[2, c[2]] + m[0, c[1]]*m[1, c[2]]*m[2, c[0]] + m[0, c[2]]*m[1, c[0]]*m[2, c[1]] -
                 m[2, c[0]]*m[1, c[1]]*m[0, c[2]] - m[2, c[1]]*m[1, c[2]]*m[0, c[0]] - m[2, c[2]]*m[1, c[0]]*m[0, c[1]];
-            return det;
         }
 
         public int PointsNum()

@@ -133,9 +133,7 @@ namespace Recognizer.StrokeSegmentation
                 // negative number instead of infinity.
                 if (timeDif == 0)
                     timeDif = Double.MinValue;
-                double sp0 = distSum / timeDif;
-              
-                sp[i] = sp0;
+                sp[i] = distSum / timeDif;
             }
             sp[0] = sp[1];
             sp[sp.Length - 1] = sp[sp.Length - 2];
@@ -300,8 +298,7 @@ namespace Recognizer.StrokeSegmentation
 
             // Straightness in 0..1: a straight line gives 1; a closed loop gives near 0, and zero
             // path length gives NaN.
-            double ratio = start_end / path;
-            return ratio;
+            return start_end / path;
         }
 
         #endregion

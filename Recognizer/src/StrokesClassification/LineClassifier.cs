@@ -105,9 +105,7 @@ namespace Recognizer.StrokesClassification
             // denominator is zero.
             double scale = (AP.X * AB.X + AP.Y * AB.Y) / (Math.Pow(AB.X, 2) + Math.Pow(AB.Y, 2));
 
-            Point APr = A + scale * AB;                             // calc projection of P on AB
-
-            return APr;
+            return A + scale * AB;                             // calc projection of P on AB
         }
 
         /// <summary>

@@ -855,8 +855,7 @@ namespace Recognizer.SymbolDetection
 
         private static double SigmaFunction(double dist, double thresh) {
             double fc = -Math.Log(0.5) / thresh;
-            double ret = Math.Exp(-fc * dist);
-            return ret;
+            return Math.Exp(-fc * dist);
         }
 
         /// <summary>
@@ -868,8 +867,7 @@ namespace Recognizer.SymbolDetection
                 return 0;
             }
             double fc = -Math.Log(0.5) / (dist);
-            double ret = Math.Exp(-fc * thresh);
-            return ret;
+            return Math.Exp(-fc * thresh);
         }
     }
 }

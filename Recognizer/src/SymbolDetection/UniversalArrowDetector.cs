@@ -1051,9 +1051,7 @@ namespace Recognizer.SymbolDetection
         private static double SigmaFunction(double dist, double thresh)
         {
             double C = -Math.Log(0.5) / thresh;
-            double conf = Math.Exp(-C * dist);
-
-            return conf;
+            return Math.Exp(-C * dist);
         }
 
         private static int ComparePointsByDistanceDescend(PointWithDistance a, PointWithDistance b)

@@ -344,8 +344,7 @@ namespace Recognizer.TextRecognizer
         {
             const double sigmaAt0 = 0.5;
             double a = -Math.Log(sigmaAt0) / thresh;
-            double res = Math.Exp(-a * dist);
-            return res;
+            return Math.Exp(-a * dist);
 
         }
     }
