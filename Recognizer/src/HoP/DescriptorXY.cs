@@ -129,7 +129,7 @@ namespace Recognizer.HoP
             // feature: 0 -> delta X, 1-> deltaY
             int startIndex = (feature == 0) ? 0 : bins + 1;
 
-            // Calculem la diagonal i la busquem en funci de la j-essima partició
+            // Calculem la diagonal i la busquem en funció de la j-essima partició
             double auxDiagonal = 0;
             if (j == 1) // en aquest cas utilitzem només deltaX i deltaY, regardless de d1
             {

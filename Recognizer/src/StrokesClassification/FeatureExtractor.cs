@@ -69,7 +69,7 @@ namespace Recognizer.StrokesClassification
 
                 double L = GetStrokeLength(simplePoints); // L
 
-                #region Construir el vector de par치metros por trazo
+                #region Construir el vector de parámetros por trazo
                 // Feature 0. Stroke relative length: L/gtl
                 meanFeat[0] = L / gtl;
 
@@ -127,7 +127,7 @@ namespace Recognizer.StrokesClassification
                     // lines, and a1 is reused for the projection of the centroid offset onto the
                     // major axis.
                     a2 /= a1; a3 /= a1;
-                    a1 = (u.X - a2) * (ptMaj2.X - ptMaj1.X) + (u.Y - a3) * (ptMaj2.Y - ptMaj1.Y); // Proyecci칩n del centroide sobre la recta
+                    a1 = (u.X - a2) * (ptMaj2.X - ptMaj1.X) + (u.Y - a3) * (ptMaj2.Y - ptMaj1.Y); // Proyección del centroide sobre la recta
                     distMax = Math.Abs(a1) / a;
                 }
 
@@ -139,7 +139,7 @@ namespace Recognizer.StrokesClassification
                 meanFeat[12] = GetDistance(si.Points.Last(), si.Points[0]) / si.ArcLength;
 
                 //Calculo de la curvatura y la perpendiculariedad. Se realizan aqui para que no se tengan que
-                // repetir los c치lculos si est치n los dos.
+                // repetir los cálculos si están los dos.
                 if (si.Length <= 2)
                 {
                     // With two points or fewer there are no inner angles, so the axis lengths over
