@@ -102,13 +102,13 @@ namespace Recognizer.DiagramEntities
 
             RectangleF rect = new RectangleF(b1.Location, b1.Size);
 
-            // This is the smaller of the two bounding-box areas, despite the name "diagonal".
-            double diagonalMin = Math.Min(b1.Width * b1.Height, b2.Width * b2.Height);
+            // The smaller of the two bounding-box areas.
+            double areaMin = Math.Min(b1.Width * b1.Height, b2.Width * b2.Height);
             rect.Intersect(b2);
             double interArea = rect.Width * rect.Height;
 
 
-            double overlap = interArea / diagonalMin;
+            double overlap = interArea / areaMin;
             // NaN comes from 0/0, when both the smaller box and the intersection have no area, and
             // it counts as full overlap.
             if (Double.IsNaN(overlap))

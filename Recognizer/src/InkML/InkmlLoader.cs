@@ -1011,8 +1011,8 @@ namespace Recognizer.InkML
                 s2.AddStroke(s);
             }
 
-            double maxDist=0;
-            double[,] dist = ComputeDistances(s2, ref maxDist);
+            double medianDiagonal=0;
+            double[,] dist = ComputeDistances(s2, ref medianDiagonal);
 
             // Takes the largest 35% of strokes and measures their median diagonal. This value, not
             // the one from ComputeDistances, scales the closeness test.
@@ -1095,9 +1095,9 @@ namespace Recognizer.InkML
                 strokes[text[i]].textProbability=1;
             }
 
-            double maxDist = 0;
-            double[,] dist = ComputeDistances(strokes, ref maxDist);
-            var candidates = FindSymbolCandidatesContinuous(strokes, 1, 4, 0.35, 1, dist, maxDist);
+            double medianDiagonal = 0;
+            double[,] dist = ComputeDistances(strokes, ref medianDiagonal);
+            var candidates = FindSymbolCandidatesContinuous(strokes, 1, 4, 0.35, 1, dist, medianDiagonal);
             for (int i = 0; i < candidates.Count; i++)
             {
                 if (!s1.Contains(candidates[i]))
@@ -1136,11 +1136,10 @@ namespace Recognizer.InkML
                 }
             }
 
-            double maxDist = 0;
-            // The value returned through ref here is the median diagonal of non-text strokes,
-            // which then scales the closeness threshold, despite the variable name.
-            double[,] dist = ComputeDistances(strokes, ref maxDist);
-            var candidates = FindSymbolCandidatesContinuous(strokes, 1, maxStrokes, distKoef, 1, dist, maxDist);
+            double medianDiagonal = 0;
+            // The median diagonal of non-text strokes scales the closeness threshold.
+            double[,] dist = ComputeDistances(strokes, ref medianDiagonal);
+            var candidates = FindSymbolCandidatesContinuous(strokes, 1, maxStrokes, distKoef, 1, dist, medianDiagonal);
             for (int i = 0; i < candidates.Count; i++)
             {
                 // Matching is by whole stroke set, so a candidate that is a subset or superset of
@@ -1340,14 +1339,14 @@ namespace Recognizer.InkML
         /// <summary>
         /// Builds a symmetric matrix of the smallest Manhattan (|dx|+|dy|) distance between any
         /// point of stroke i and any point of stroke j, indexed by position in the collection. The
-        /// diagonal stays 0. Cost is quadratic in strokes and in points per stroke. Despite its
-        /// name, the ref argument receives the median bounding-box diagonal of strokes whose
-        /// textProbability is 0, not a distance.
+        /// diagonal stays 0. Cost is quadratic in strokes and in points per stroke. The ref
+        /// argument receives the median bounding-box diagonal of strokes whose textProbability is
+        /// 0.
         /// </summary>
         static double[,] ComputeDistances(Strokes strokes, ref double medianDiagonal)
         {
             double[,] distances = new double[strokes.Count, strokes.Count];
-            List<double> blackStrokesHeight = new List<double>();
+            List<double> blackStrokesDiagonals = new List<double>();
             for (int i = 0; i < strokes.Count; i++)
             {
                 for (int j = i + 1; j < strokes.Count; j++)
@@ -1372,13 +1371,13 @@ namespace Recognizer.InkML
                 // Only strokes not marked as text feed the median, so text strokes do not pull the
                 // size scale used by IsClose.
                 if (strokes[i].textProbability == 0)
-                        blackStrokesHeight.Add(strokes[i].Bounds.Diagonal());
+                        blackStrokesDiagonals.Add(strokes[i].Bounds.Diagonal());
             }
-            blackStrokesHeight.Sort();
+            blackStrokesDiagonals.Sort();
             // Picks the upper median after sorting, e.g. diagonals {3, 5, 9, 12} give index 2, so
             // 9. If every stroke has nonzero textProbability, or the collection is empty, the list
             // is empty and this indexing throws.
-            medianDiagonal= blackStrokesHeight[blackStrokesHeight.Count / 2];
+            medianDiagonal= blackStrokesDiagonals[blackStrokesDiagonals.Count / 2];
             return distances;
         }
 

@@ -33,18 +33,18 @@ namespace Recognizer.RANSAC
             double b = -d.X;
             double c = -a * p.X - b * p.Y;
             double dis;
-            double avgerr = 0;
+            double sumErr = 0;
             for (int i = 0; i < stroke.Points.Count; i++)
             {
                 // Point-to-line distance; identical p and q give 0/0, and NaN never passes the
                 // threshold test.
                 dis = Math.Abs(a * stroke.Points[i].X + b * stroke.Points[i].Y + c) / Math.Sqrt(Math.Pow(a, 2) + Math.Pow(b, 2));
-                avgerr += dis;
+                sumErr += dis;
                 if (dis < threshold)
                     res.Add(i);
             }
-            // Despite the name, err receives the summed distance, not the mean.
-            err = avgerr;
+            // err receives the summed distance, not the mean.
+            err = sumErr;
             return res;
         }
     }
