@@ -24,7 +24,6 @@ namespace RecognizerGUI
 
         private string folder;
 
-        private SelectedDiagramChangedEventHandler selectedDiagramChanged;
         public DiagramList()
         {
             InitializeComponent();
@@ -231,17 +230,13 @@ namespace RecognizerGUI
                 listBoxDiagrams.SelectedIndex = 0;
             }
 
-            if (selectedDiagramChanged != null)
+            if (SelectedDiagramChanged != null)
             {
-                selectedDiagramChanged(diagrams[listBoxDiagrams.SelectedIndex]);
+                SelectedDiagramChanged(diagrams[listBoxDiagrams.SelectedIndex]);
             }
         }
 
-        public event SelectedDiagramChangedEventHandler SelectedDiagramChanged
-        {
-            add { selectedDiagramChanged = (SelectedDiagramChangedEventHandler)Delegate.Combine(selectedDiagramChanged, value); }
-            remove { selectedDiagramChanged = (SelectedDiagramChangedEventHandler)Delegate.Remove(selectedDiagramChanged, value); }
-        }
+        public event SelectedDiagramChangedEventHandler SelectedDiagramChanged;
 
         public void LoadFolder(string directoryPath)
         {

@@ -400,7 +400,6 @@ namespace RecognizerGUI
             // All strokes are reset to StrokeColor first, so only the given strokes end up in
             // SelectedStrokeColor.
             UnselectAllStrokes();
-            int index = -1;
             foreach (Recognizer.Stroke stroke in strokes)
             {
                 foreach (KeyValuePair<int, Recognizer.Stroke> pair in strokesMap)
@@ -409,10 +408,9 @@ namespace RecognizerGUI
                     // changes; the overlay's Selection is left as it is.
                     if (pair.Value == stroke)
                     {
-                        index = pair.Key;
                         foreach (Microsoft.Ink.Stroke mstroke in inkOverlay.Ink.Strokes)
                         {
-                            if (index == mstroke.Id)
+                            if (pair.Key == mstroke.Id)
                             {
                                 mstroke.DrawingAttributes.Color = SelectedStrokeColor;
                                 break;
